@@ -1,0 +1,95 @@
+namespace Everywhere.Service.Data
+{
+    using Everywhere.Service.Interop;
+    using System;
+    using System.Data.Services.Common;
+    using System.Diagnostics.CodeAnalysis;
+
+    /// <summary>
+    /// Id and TimeReceived together form the data service key, so two entries with the same Id but
+    /// different receive times are distinct entities.
+    /// </summary>
+    [DataServiceKey("Id", "TimeReceived")]
+    public class ZenonAlarm
+    {
+        #region Attributes
+        /// <summary>
+        /// Every field here is private with no setter, so values are only ever filled in from
+        /// outside this class's shown members, never by clients.
+        /// </summary>
+        private int                 id;
+        private int                 cookie;
+        private long                alarmStatus;
+        private long                timeReceived;
+        private long                timeCleared;
+        private long                timeAcknowledged;
+        private ZenonVariable       variable;
+        private double              value;
+        private String              text;
+        private long                variableStatus;
+        private String              userId;
+        private String              comment;
+        private String              computerName;
+        private ZenonAlarmGroup     alarmGroup;
+        private ZenonAlarmClass     alarmClass;
+        private long                reactivateTime;
+        private int                 reactivateNumber;
+        private long                reactivateStatus;
+        private Boolean             deleted;
+        #endregion Attributes
+
+
+        #region Properties
+
+        public int Id { get { return id; } }
+
+        public int Cookie { get { return cookie; } }
+
+        public long AlarmStatus { get { return alarmStatus; } }
+
+        public ZenonVariable Variable { get { return variable; } }
+
+        public String Text { get { return text; } }
+
+        public String Comment { get { return comment; } }
+
+        public String ComputerName { get { return computerName; } }
+
+        public long TimeReceived { get { return timeReceived; } }
+
+        public long TimeCleared { get { return timeCleared; } }
+
+        public long TimeAcknowledged { get { return timeAcknowledged; } }
+
+        public long ReactivateTime { get { return reactivateTime; } }
+
+        public long ReactivateStatus { get { return reactivateStatus; } }
+
+        public int ReactivateNumber { get { return reactivateNumber; } }
+
+        public String UserId { get { return userId; } }
+
+        public ZenonAlarmGroup AlarmGroup { get { return alarmGroup; } }
+
+        public ZenonAlarmClass AlarmClass { get { return alarmClass; } }
+
+        public Double Value { get { return value; } }
+
+        public long VariableStatus { get { return variableStatus; } }
+
+        /// <summary>
+        /// An alarm counts as acknowledged exactly when its acknowledge time is nonzero; a zero
+        /// timestamp means "not acknowledged", not an epoch time.
+        /// </summary>
+        public Boolean Acknowledged { get { return (timeAcknowledged != 0); } }
+
+        /// <summary>
+        /// Read-only flag; nothing in this class sets it, so clients can only observe it.
+        /// </summary>
+        public Boolean Deleted { get { return deleted; }}
+
+        #endregion Properties
+
+    }
+
+}

@@ -1,0 +1,511 @@
+using System;
+using System.Collections.Generic;
+
+using System.Runtime.InteropServices;
+using System.Data.Services;
+
+using Everywhere.Service.Service;
+using Everywhere.Service.Interop;
+
+namespace Everywhere.Service.Data
+{
+    /// <summary>
+    /// Per-session state: subscribed online variables, a native connection, and an update counter
+    /// used for change tracking.
+    /// </summary>
+    public class ZenonDataModelSessionSpecific : IDisposable
+    {
+        ZenonDataServiceSession session;
+
+        OnlineVariableDictionary onlineVariables;
+
+        ZenonDataModelStatic staticModel;
+
+        GCHandle gchParam;
+
+        unsafe CVerbindung* m_pNativeVerbindung;
+
+        int updateCookie;
+
+        /// <summary>
+        /// Cookies are compared by subtraction, so a stored cookie must never fall more than half
+        /// the int range behind the counter. At each quarter-range point, lagging cookies are
+        /// pulled forward. For example, at int.MaxValue/2 = 1073741823, any cookie below 1 is
+        /// raised to 1.
+        /// </summary>
+        private int IncrementUpdateCookie()
+        {
+            updateCookie++;
+
+            // Zero is skipped because a query cookie of 0 means "return everything".
+            if (updateCookie == 0)
+            {
+                updateCookie = 1;
+
+                IncrementStoredUpdateCookies(int.MinValue / 2);
+            }
+            else if (updateCookie == (int.MaxValue / 2))
+            {
+                IncrementStoredUpdateCookies(1);
+            }
+            else if (updateCookie == int.MaxValue)
+            {
+                IncrementStoredUpdateCookies(int.MaxValue / 2);
+            }
+            else if (updateCookie == (int.MinValue / 2))
+            {
+                IncrementStoredUpdateCookies(int.MaxValue);
+            }
+
+            return updateCookie;
+        }
+
+        internal ZenonDataModelSessionSpecific(ZenonDataServiceSession session, ZenonDataModelStatic model)
+        {
+            this.session = session;
+
+            // Starts at -10, so the counter crosses zero after ten increments.
+            this.updateCookie = -10;
+
+            staticModel = model;
+
+            onlineVariables = new OnlineVariableDictionary();
+
+            // Pins this object so it can be passed to native code as a parameter. It is freed in
+            // DisposeManaged.
+            gchParam = GCHandle.Alloc(this);
+        }
+
+        #region Dispose pattern
+        [System.Runtime.ExceptionServices.HandleProcessCorruptedStateExceptions]
+        unsafe protected virtual void Dispose([MarshalAs(UnmanagedType.U1)] bool tryManaged)
+        {
+            if (tryManaged)
+            {
+                DisposeManaged();
+            }
+            else
+            {
+                DisposeUnmanaged();
+            }
+        }
+        unsafe void DisposeManaged()
+        {
+            if (m_pNativeVerbindung != null)
+            {
+                // The connection name must match the one registered for this session id, or the
+                // removal will not find it.
+                String verbindungName = "EVERYWHERE_V:" + session.sessionId;
+
+                ZenonInterop.ProjectRemoveVerbindung(staticModel.NativeProjectPtr, verbindungName);
+
+                m_pNativeVerbindung = (CVerbindung*)0;
+            }
+
+            // The IsAllocated check keeps a second Dispose from freeing the handle twice.
+            if (gchParam.IsAllocated)
+            {
+                gchParam.Free();
+            }
+
+            DisposeUnmanaged();
+        }
+        void DisposeUnmanaged()
+        {
+        }
+        public void Dispose()
+        {
+            Dispose(true);
+            GC.SuppressFinalize(this);
+        }
+        #endregion
+
+        internal ZenonDataModelStatic StaticModel
+        {
+            get { return staticModel; }
+        }
+
+        internal int UpdateCookie
+        {
+            get
+            {
+                return updateCookie;
+            }
+        }
+
+        /// <summary>
+        /// Raises every stored cookie that is older than minCookie, measured wrap-safely. For
+        /// example, a cookie of 5 with minCookie 10 gives -5 &lt; 0, so it becomes 10.
+        /// </summary>
+        internal void IncrementStoredUpdateCookies(int minCookie)
+        {
+            foreach (ZenonOnlineVariable o in onlineVariables.Values)
+            {
+                if ((o.cookie - minCookie) < 0)
+                {
+                    o.cookie = minCookie;
+                }
+            }
+        }
+
+        internal List<ZenonOnlineVariable> UpdatedOnlineVariables(int cookie)
+        {
+            ZenonOnlineVariable copy = null;
+
+            List<ZenonOnlineVariable> callbackVariables = new List<ZenonOnlineVariable>();
+
+            lock (this)
+            {
+                foreach (ZenonOnlineVariable o in onlineVariables.Values)
+                {
+                    // A cookie is newer when the difference is positive. For example, stored 7 vs
+                    // query 3 gives 4 > 0, so the value is included. A query cookie of 0 returns
+                    // all values.
+                    if ((o.cookie - cookie) > 0 || (cookie == 0))
+                    {
+                        copy = new ZenonOnlineVariable(o);
+
+                        // Copies are stamped with the current counter so the client can use it as
+                        // its next query cookie.
+                        int actualUpdateCookie = updateCookie;
+
+                        copy.cookie = actualUpdateCookie;
+
+                        callbackVariables.Add(copy);
+                    }
+                }
+            }
+
+            return callbackVariables;
+        }
+
+        unsafe internal void RemoveOnlineVariable(ZenonOnlineVariable var)
+        {
+            bool removed;
+
+            // Only the map update is locked; native removal and logging happen after the lock is
+            // released.
+            lock (this)
+            {
+                int id = var.variable.Id;
+
+                removed = onlineVariables.Remove(id);
+            }
+
+            // Native cleanup runs only if this call actually removed the entry, so a repeated
+            // remove does nothing further.
+            if (removed)
+            {
+                ZenonVariable v = var.variable;
+                ZenonInterop.VerbindungRemoveVariable(m_pNativeVerbindung, v.NativeVariablePtr);
+
+                IDisposable d = var as IDisposable;
+                if (d != null)
+                {
+                    d.Dispose();
+                }
+
+                if (ZenonInterop.IsLogLevelEnabled(LogLevel.Success))
+                {
+                    String sessionId = session.sessionId;
+
+                    String deviceId = session.deviceId;
+
+                    String userId = session.userId;
+
+                    ZenonDataModelStatic spModel = staticModel;
+
+                    ZenonVariable va = var.variable;
+
+                    ZenonInterop.LogMessage(LogLevel.Success, 
+                        "Online variable '"
+                        + va.Id
+                        + "' removed. Project='"
+                        + spModel.ProjectName
+                        + "', User='"
+                        + userId
+                        + "', DeviceId='"
+                        + deviceId
+                        + "' ("
+                        + sessionId
+                        + ")");
+                }
+            }
+        }
+
+        unsafe internal void SetVariableValue(ZenonVariable var, String value)
+        {
+            // Validate runs before any write, so an invalid session never reaches the native
+            // write.
+            session.Validate();
+
+            String userId = session.userId;
+
+            // On failure the write is logged and then a DataServiceException is thrown to the
+            // client.
+            if (!ZenonInterop.PokeValue(var.NativeVariablePtr, value, userId))
+            {
+                if (ZenonInterop.IsLogLevelEnabled(LogLevel.Failed))
+                {
+                    ZenonDataModelStatic spModel = staticModel;
+
+                    String deviceId = session.deviceId;
+
+                    String userIdZen = session.userId;
+
+                    String sessionId = session.sessionId;
+
+                    ZenonInterop.LogMessage(LogLevel.Failed,
+                        "Variable '"
+                        + var.Name
+                        + "' value '"
+                        + value
+                        + " 'could not be written. Project='"
+                        + spModel.ProjectName
+                        + "', User='"
+                        + userIdZen
+                        + "', DeviceId='"
+                        + deviceId
+                        + "' ("
+                        + sessionId
+                        + ")");
+                }
+
+                throw new DataServiceException("Error writing variable.");
+            }
+            else
+            {
+                if (ZenonInterop.IsLogLevelEnabled(LogLevel.Success))
+                {
+                    ZenonDataModelStatic spModel = staticModel;
+
+                    String deviceId = session.deviceId;
+
+                    String userIdZen = session.userId;
+
+                    String sessionId = session.sessionId;
+
+                    ZenonInterop.LogMessage(LogLevel.Success,
+                        "Variable '"
+                        + var.Name
+                        + "' value '"
+                        + value
+                        + "' written. Project='"
+                        + spModel.ProjectName
+                        + "', User='"
+                        + userIdZen
+                        + "', DeviceId='"
+                        + deviceId
+                        + "' ("
+                        + sessionId
+                        + ")");
+                }
+            }
+        }
+
+        unsafe internal void AcknowledgeAlarm(ZenonAlarm alarm, [MarshalAs(UnmanagedType.U1)] bool acknowledge, String comment)
+        {
+            session.Validate();
+
+            String userId = session.userId;
+
+            // TimeReceived is divided by 1000 to fit the native argument. For example,
+            // 1500000000000 becomes 1500000000.
+            if (!ZenonInterop.AlarmAcknowledge(staticModel.NativeProjectPtr,
+                                               (uint)alarm.Id,
+                                               (uint)(alarm.TimeReceived / 1000),
+                                               acknowledge,
+                                               comment,
+                                               userId,
+                                               "Everywhere"))
+            {
+                if (ZenonInterop.IsLogLevelEnabled(LogLevel.Failed))
+                {
+                    // One native call covers both acknowledging and setting a comment, so a
+                    // failure is logged once for each part that was requested.
+                    if (acknowledge)
+                    {
+                        int alarmId = alarm.Id;
+
+                        long alarmTime = alarm.TimeReceived;
+
+                        String sessionId = session.sessionId;
+
+                        String deviceId = session.deviceId;
+
+                        String userIdZen = session.userId;
+
+                        ZenonDataModelStatic spModel = staticModel;
+
+                        ZenonInterop.LogMessage(LogLevel.Failed,
+                            "Acknowledging alarm failed ("
+                            + alarm.Variable.Name
+                            + ", "
+                            + alarmId
+                            + ", "
+                            + alarmTime
+                            + "). Project='"
+                            + spModel.ProjectName
+                            + "', User='"
+                            + userIdZen
+                            + "', DeviceId='"
+                            + deviceId
+                            + "' ("
+                            + sessionId
+                            + ")");
+                    }
+
+                    if (comment != null)
+                    {
+                        int alarmId = alarm.Id;
+
+                        long alarmTime = alarm.TimeReceived;
+
+                        String sessionId = session.sessionId;
+
+                        String deviceId = session.deviceId;
+
+                        String userIdZen = session.userId;
+
+                        ZenonDataModelStatic spModel = staticModel;
+
+                        ZenonInterop.LogMessage(LogLevel.Failed,
+                            "Setting alarm comment failed ("
+                            + alarm.Variable.Name
+                            + ", "
+                            + alarmId
+                            + ", "
+                            + alarmTime
+                            + "). Project='"
+                            + spModel.ProjectName
+                            + "', User='"
+                            + userIdZen
+                            + "', DeviceId='"
+                            + deviceId
+                            + "' ("
+                            + sessionId
+                            + ")");
+                    }
+                }
+
+                // Thrown after logging, whichever part failed.
+                throw new DataServiceException("Acknowledging alarm / setting alarm comment failed.");
+            }
+            else
+            {
+                if (ZenonInterop.IsLogLevelEnabled(LogLevel.Success))
+                {
+                    if (acknowledge)
+                    {
+                        int alarmId = alarm.Id;
+
+                        long alarmTime = alarm.TimeReceived;
+
+                        String sessionId = session.sessionId;
+
+                        String deviceId = session.deviceId;
+
+                        String userIdZen = session.userId;
+
+                        ZenonDataModelStatic spModel = staticModel;
+
+                        ZenonInterop.LogMessage(LogLevel.Success,
+                            "Alarm ("
+                            + alarm.Variable.Name
+                            + ", "
+                            + alarmId
+                            + ", "
+                            + alarmTime
+                            + ") acknowledged. Project='"
+                            + spModel.ProjectName
+                            + "', User='"
+                            + userIdZen
+                            + "', DeviceId='"
+                            + deviceId
+                            + "' ("
+                            + sessionId
+                            + ")");
+                    }
+
+                    if (comment != null)
+                    {
+                        int alarmId = alarm.Id;
+
+                        long alarmTime = alarm.TimeReceived;
+
+                        String sessionId = session.sessionId;
+
+                        String deviceId = session.deviceId;
+
+                        String userIdZen = session.userId;
+
+                        ZenonDataModelStatic spModel = staticModel;
+
+                        ZenonInterop.LogMessage(LogLevel.Success,
+                            "Set comment '"
+                            + comment
+                            + "'for alarm ("
+                            + alarm.Variable.Name
+                            + ", "
+                            + alarmId
+                            + ", "
+                            + alarmTime
+                            + "). Project='"
+                            + spModel.ProjectName
+                            + "', User='"
+                            + userIdZen
+                            + "', DeviceId='"
+                            + deviceId
+                            + "' ("
+                            + sessionId
+                            + ")");
+
+                    }
+                }
+            }
+        }
+
+        internal ZenonDataServiceSession Session
+        {
+            get
+            {
+                return session;
+            }
+        }
+
+        internal OnlineVariableDictionary OnlineVariableMap
+        {
+            get
+            {
+                return onlineVariables;
+            }
+        }
+
+        internal VariableDictionary VariableMap
+        {
+            get
+            {
+                return staticModel.Variables;
+            }
+        }
+    }
+
+    /// <summary>
+    /// Keys are the variable ids from ZenonVariable.Id.
+    /// </summary>
+    [System.Reflection.DefaultMember("Item")]
+    class OnlineVariableDictionary : Dictionary<int, ZenonOnlineVariable>
+    {
+        public OnlineVariableDictionary()
+        {
+        }
+
+        /// <summary>
+        /// Copies only the entries; the ZenonOnlineVariable objects are shared with the source.
+        /// </summary>
+        public OnlineVariableDictionary(OnlineVariableDictionary src)
+            : base(src)
+        {
+        }
+    }
+}
