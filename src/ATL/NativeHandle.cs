@@ -8,7 +8,7 @@ namespace ATL
 /// </summary>
 [NativeCppClass]
 [StructLayout(LayoutKind.Sequential, Size=8)]
-internal unsafe struct NativeHandle
+internal unsafe partial struct NativeHandle
 {
 #pragma warning disable 0169
     private long handle;

@@ -207,7 +207,7 @@ internal struct AFX_MODULE_STATE
 [StructLayout(LayoutKind.Sequential, Size=640)]
 [UnsafeValueType]
 [NativeCppClass]
-internal struct CAlarm
+internal partial struct CAlarm
 {
 	private long _data;
 }
@@ -313,7 +313,7 @@ internal struct CDumpContext
 [StructLayout(LayoutKind.Sequential, Size=600)]
 [UnsafeValueType]
 [NativeCppClass]
-internal struct CEintrag
+internal partial struct CEintrag
 {
 	private long _data;
 }
@@ -340,7 +340,7 @@ internal struct CGrpKlsListe
 [StructLayout(LayoutKind.Sequential, Size=344)]
 [UnsafeValueType]
 [NativeCppClass]
-internal struct CGruppe
+internal partial struct CGruppe
 {
 	private long _data;
 }
@@ -458,7 +458,7 @@ internal struct CProjektListe
 [StructLayout(LayoutKind.Sequential, Size=2464)]
 [UnsafeValueType]
 [NativeCppClass]
-internal struct CProjektRT
+internal partial struct CProjektRT
 {
 	private long _data;
 }
@@ -524,7 +524,7 @@ internal struct CStringList
 [StructLayout(LayoutKind.Sequential, Size=368)]
 [UnsafeValueType]
 [NativeCppClass]
-internal struct CSystemModel
+internal partial struct CSystemModel
 {
 	private long _data;
 }
@@ -532,7 +532,7 @@ internal struct CSystemModel
 [StructLayout(LayoutKind.Sequential, Size=392)]
 [UnsafeValueType]
 [NativeCppClass]
-internal struct CSystemModelGroup
+internal partial struct CSystemModelGroup
 {
 	private long _data;
 }
@@ -547,7 +547,7 @@ internal struct CSystemModelGroupLinkList
 [StructLayout(LayoutKind.Sequential, Size=200)]
 [UnsafeValueType]
 [NativeCppClass]
-internal struct CSystemModelGroupList
+internal partial struct CSystemModelGroupList
 {
 	private long _data;
 }
@@ -584,7 +584,7 @@ internal struct Block152
 
 [StructLayout(LayoutKind.Sequential, Size=464)]
 [NativeCppClass]
-internal struct CVarPar
+internal partial struct CVarPar
 {
 	private long _data;
 }
@@ -600,7 +600,7 @@ internal struct CVarVerw
 [StructLayout(LayoutKind.Sequential, Size=1232)]
 [UnsafeValueType]
 [NativeCppClass]
-internal struct CVariableBase
+internal partial struct CVariableBase
 {
 	private long _data;
 }
@@ -611,14 +611,14 @@ internal struct CVariableBase
 [StructLayout(LayoutKind.Sequential, Size=1520)]
 [UnsafeValueType]
 [NativeCppClass]
-public struct CVariableRT
+public partial struct CVariableRT
 {
 	private long _data;
 }
 
 [StructLayout(LayoutKind.Sequential, Size=192)]
 [NativeCppClass]
-internal struct CVerbindung
+internal partial struct CVerbindung
 {
 	private long _data;
 }
