@@ -49,7 +49,7 @@ namespace Host
             }
 
             HostRuntime.Load(project);
-            Console.WriteLine("Loaded " + project + ": " + string.Join(", ", HostRuntime.Projects.Select(p => p.Name)));
+            Console.WriteLine("Loaded " + project + ".");
             if (!ZenonServiceControl.Start(port, cert, write))
             {
                 return 1;
@@ -104,7 +104,7 @@ namespace Host
                         return false;
                     case "set":
                         if (parts.Length < 3) { Console.WriteLine("usage: set VARIABLE VALUE"); break; }
-                        Console.WriteLine(HostRuntime.SetValue(parts[1], parts[2]) ? "set " + parts[1] + " = " + parts[2] : "set failed: unknown variable or bad value");
+                        Console.WriteLine(HostRuntime.SetValue(parts[1], parts[2]) ? "set " + parts[1] + " = " + HostRuntime.GetValue(parts[1]) : "set failed: unknown variable or bad value");
                         break;
                     case "alarm":
                         if (parts.Length < 2) { Console.WriteLine("usage: alarm VARIABLE TEXT"); break; }
@@ -112,13 +112,7 @@ namespace Host
                         Console.WriteLine(id != 0 ? "alarm " + id + " raised" : "alarm failed: unknown variable");
                         break;
                     case "reload":
-                        foreach (string name in HostRuntime.Projects.Select(p => p.Name).ToList())
-                        {
-                            ZenonServiceControl.OnPreProjectReload(name);
-                            try { HostRuntime.Reload(name); }
-                            finally { ZenonServiceControl.OnPostProjectReload(name); }
-                        }
-                        HostRuntime.FreeRetired();
+                        HostRuntime.ReloadAll(ZenonServiceControl.OnPreProjectReload, ZenonServiceControl.OnPostProjectReload);
                         Console.WriteLine("reloaded");
                         break;
                     default:

@@ -162,6 +162,38 @@ namespace ZenonRuntime
             Log(LogLevel.Msg, "Project " + projectName + " reloaded.");
         }
 
+        /// <summary>Reloads every project as the host does: pre(name), Reload(name), post(name) per
+        /// project (post also when the reading fails), then FreeRetired.</summary>
+        internal static void ReloadAll(Action<string> pre, Action<string> post)
+        {
+            List<string> names;
+            lock (Sync) names = Projects.Select(p => p.Name).ToList();
+            foreach (string name in names)
+            {
+                pre?.Invoke(name);
+                try { Reload(name); }
+                finally { post?.Invoke(name); }
+            }
+            FreeRetired();
+        }
+
+        /// <summary>The variable's current value as text (null when no variable has that name).</summary>
+        internal static string GetValue(string variableName, string projectName = null)
+        {
+            lock (Sync)
+            {
+                var v = (projectName == null ? Projects : Projects.Where(p => p.Name == projectName))
+                    .Select(p => p.Variable(variableName)).FirstOrDefault(x => x != null);
+                return v == null ? null : Module1.Str(v.P->Value);
+            }
+        }
+
+        /// <summary>The names of the project's open connections, each with its variable count.</summary>
+        internal static Dictionary<string, int> Connections(string projectName)
+        {
+            lock (Sync) return Find(projectName)?.Connections.Values.ToDictionary(c => c.Name, c => c.Variables.Count) ?? new Dictionary<string, int>();
+        }
+
         /// <summary>Frees the blocks of projects replaced by Reload (call after OnPostProjectReload).</summary>
         internal static void FreeRetired()
         {
