@@ -58,7 +58,8 @@ namespace Everywhere.Service.Interop
 
         public static string ProjectGetName(CProjektRT* project)
         {
-            return Module1.Str(project->Name);
+            RtProject p = HostRuntime.Find(project);
+            return p == null ? null : Module1.Str(project->Name);
         }
 
         public static CProjektRT* ProjectGetByName(string name)
