@@ -12,6 +12,8 @@ namespace Everywhere.Service
     using System.Runtime.CompilerServices;
     using System.Runtime.ExceptionServices;
     using System.Security.Cryptography;
+    using System.Security.Cryptography.X509Certificates;
+    using Everywhere.Service.Parameters;
     using System.ServiceModel;
     using System.Threading;
     using System.Windows.Forms;
@@ -105,6 +107,65 @@ namespace Everywhere.Service
             }
         }
 
+        /// <summary>
+        /// Opens the public-key service and one data service for each project of the runtime. On
+        /// failure whatever was opened is closed again before the exception goes on.
+        /// </summary>
+        private unsafe ZenonServiceContainer(String serviceName, ushort portHttps, String certificateName, Boolean bEnableWriteAccess)
+        {
+            try
+            {
+                X509Certificate2 certificate = FindCertificate(certificateName);
+
+                privateKeyProvider = (RSACryptoServiceProvider)certificate.PrivateKey;
+                ZenonDataServiceParameters.Initialize(Convert.ToBase64String(certificate.GetPublicKey()));
+
+                parameterServiceHost = new CDDataService.Host.ServiceHost(typeof(ZenonDataParameterService), portHttps, serviceName, null);
+
+                for (int i = 0; i < ZenonInterop.ProjectCount(); i++)
+                {
+                    CProjektRT* pcProject = ZenonInterop.ProjectGet(i);
+                    String projectName = ZenonInterop.ProjectGetName(pcProject);
+
+                    projectServices.Add(projectName, new ZenonProjectServiceContainer(serviceName, portHttps,
+                        privateKeyProvider, projectName, pcProject, bEnableWriteAccess));
+                }
+            }
+            catch
+            {
+                Dispose();
+                throw;
+            }
+        }
+
+        /// <summary>
+        /// The certificate with a private key whose subject name is certificateName, from the
+        /// store "My" of the user or else of the machine.
+        /// </summary>
+        private static X509Certificate2 FindCertificate(String certificateName)
+        {
+            foreach (StoreLocation location in new[] { StoreLocation.CurrentUser, StoreLocation.LocalMachine })
+            {
+                X509Store store = new X509Store(StoreName.My, location);
+                store.Open(OpenFlags.ReadOnly);
+                try
+                {
+                    foreach (X509Certificate2 certificate in store.Certificates.Find(X509FindType.FindBySubjectName, certificateName, false))
+                    {
+                        if (certificate.HasPrivateKey)
+                        {
+                            return certificate;
+                        }
+                    }
+                }
+                finally
+                {
+                    store.Close();
+                }
+            }
+            throw new Exception("Certificate '" + certificateName + "' not found.");
+        }
+
         [HandleProcessCorruptedStateExceptions]
         protected virtual void Dispose(Boolean disposing)
         {
@@ -160,6 +221,60 @@ namespace Everywhere.Service
             }
         }
 
+
+        /// <summary>
+        /// Reloads the project's container from the runtime's new project, and always releases
+        /// the lock that OnPreProjectReload took.
+        /// </summary>
+        public unsafe void OnPostProjectReload(String projectName)
+        {
+            try
+            {
+                ZenonProjectServiceContainer projectService;
+
+                if (projectServices.TryGetValue(projectName, out projectService))
+                {
+                    projectService.Reload(ZenonInterop.ProjectGetByName(projectName));
+                }
+            }
+            finally
+            {
+                if (dataModelLock.IsWriteLockHeld)
+                {
+                    dataModelLock.ExitWriteLock();
+                }
+            }
+        }
+
+        /// <summary>
+        /// Removes the expired sessions of each project that has some, once the open requests
+        /// have ended; new requests wait meanwhile.
+        /// </summary>
+        public void RemoveExpiredSessions()
+        {
+            foreach (var projectService in projectServices.Values)
+            {
+                if (projectService.CheckForExpiredSessions())
+                {
+                    while (!dataModelLock.TryEnterWriteLock(100))
+                    {
+                        Application.DoEvents();
+                    }
+
+                    try
+                    {
+                        lock (projectService)
+                        {
+                            projectService.RemoveExpiredSessions();
+                        }
+                    }
+                    finally
+                    {
+                        dataModelLock.ExitWriteLock();
+                    }
+                }
+            }
+        }
 
         /// <summary>
         /// Every call must be matched by ExitDataModelReadLock on the same thread, or reloads block

@@ -39,6 +39,35 @@ namespace Everywhere.Service.Data
         #endregion Attributes
 
 
+        #region Constructor
+        /// <summary>
+        /// Copies the runtime's alarm; variable, group and class are the static model's objects of
+        /// the numbers the alarm holds (null when the model has none).
+        /// </summary>
+        internal unsafe ZenonAlarm(ZenonDataModelStatic model, CAlarm* pcAlarm, int cookie)
+        {
+            this.id = pcAlarm->Id;
+            this.cookie = cookie;
+            this.alarmStatus = pcAlarm->AlarmStatus;
+            this.timeReceived = pcAlarm->TimeReceived;
+            this.timeCleared = pcAlarm->TimeCleared;
+            this.timeAcknowledged = pcAlarm->TimeAcknowledged;
+            model.Variables.TryGetValue(pcAlarm->VariableId, out this.variable);
+            this.value = pcAlarm->Value;
+            this.text = new String(pcAlarm->Text.Data);
+            this.variableStatus = pcAlarm->VariableStatus;
+            this.userId = new String(pcAlarm->UserId.Data);
+            this.comment = new String(pcAlarm->Comment.Data);
+            this.computerName = new String(pcAlarm->ComputerName.Data);
+            model.AlarmGroups.TryGetValue(pcAlarm->AlarmGroup, out this.alarmGroup);
+            model.AlarmClasses.TryGetValue(pcAlarm->AlarmClass, out this.alarmClass);
+            this.reactivateTime = pcAlarm->ReactivateTime;
+            this.reactivateNumber = pcAlarm->ReactivateNumber;
+            this.reactivateStatus = pcAlarm->ReactivateStatus;
+            this.deleted = pcAlarm->Deleted;
+        }
+        #endregion Constructor
+
         #region Properties
 
         public int Id { get { return id; } }

@@ -179,6 +179,86 @@ namespace Everywhere.Service.Data
             return callbackVariables;
         }
 
+        /// <summary>
+        /// Subscribes a variable: it joins the session's runtime connection, made on first use,
+        /// and the runtime reports its value through OnVariableValueChanged.
+        /// </summary>
+        unsafe internal void AddOnlineVariable(ZenonVariable var)
+        {
+            session.Validate();
+
+            AddToVerbindung(var);
+        }
+
+        unsafe private void AddToVerbindung(ZenonVariable var)
+        {
+            lock (this)
+            {
+                if (onlineVariables.ContainsKey(var.Id))
+                {
+                    return;
+                }
+
+                if (m_pNativeVerbindung == null)
+                {
+                    m_pNativeVerbindung = ZenonInterop.ProjectAddVerbindung(staticModel.NativeProjectPtr,
+                        "EVERYWHERE_V:" + session.sessionId, GCHandle.ToIntPtr(gchParam));
+                }
+
+                onlineVariables.Add(var.Id, new ZenonOnlineVariable(var));
+            }
+
+            ZenonInterop.VerbindungAddVariable(m_pNativeVerbindung, var.NativeVariablePtr);
+        }
+
+        /// <summary>
+        /// Called by the runtime, through gchParam, when a variable of the session's connection
+        /// changes; the entry is stamped so that UpdatedOnlineVariables reports it.
+        /// </summary>
+        unsafe internal void OnVariableValueChanged(CVariableRT* pcVariable, String value, long timestamp, long status)
+        {
+            lock (this)
+            {
+                ZenonOnlineVariable o;
+
+                if (onlineVariables.TryGetValue(pcVariable->AID, out o))
+                {
+                    o.value = value;
+                    o.timestamp = timestamp;
+                    o.status = status;
+                    o.cookie = IncrementUpdateCookie();
+                }
+            }
+        }
+
+        /// <summary>
+        /// Binds the subscriptions to the reloaded variables of the same id and to a connection of
+        /// the reloaded project; those whose variable is gone are dropped.
+        /// </summary>
+        unsafe internal void Reload(ZenonDataModelStatic model)
+        {
+            OnlineVariableDictionary subscribed;
+
+            lock (this)
+            {
+                staticModel = model;
+                // The old connection went with the old native project.
+                m_pNativeVerbindung = (CVerbindung*)0;
+                subscribed = new OnlineVariableDictionary(onlineVariables);
+                onlineVariables.Clear();
+            }
+
+            foreach (int id in subscribed.Keys)
+            {
+                ZenonVariable var;
+
+                if (model.Variables.TryGetValue(id, out var))
+                {
+                    AddToVerbindung(var);
+                }
+            }
+        }
+
         unsafe internal void RemoveOnlineVariable(ZenonOnlineVariable var)
         {
             bool removed;

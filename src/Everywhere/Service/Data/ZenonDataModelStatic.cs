@@ -28,6 +28,20 @@ namespace Everywhere.Service.Data
 
         private bool enableWriteAccess;
 
+        unsafe internal ZenonDataModelStatic(CProjektRT* pNativeProject, bool enableWriteAccess)
+        {
+            this.enableWriteAccess = enableWriteAccess;
+            this.projectName = ZenonInterop.ProjectGetName(pNativeProject);
+
+            variables = new VariableContainer();
+            equipmentModel = new EquipmentModelContainer();
+            alarmGroups = new AlarmGroupContainer();
+            alarmClasses = new AlarmClassContainer();
+            archives = new ArchiveContainer(this);
+
+            Reload(pNativeProject);
+        }
+
         /// <summary>
         /// Each container is cleared before it is refilled, so a reload replaces the old entries
         /// instead of adding to them. Adding the same id twice to a dictionary-based container

@@ -30,6 +30,24 @@ namespace Everywhere.Service.Data
         private ZenonAlarmClass alarmClass;
         #endregion Attributes
 
+        #region Constructor
+        internal unsafe ZenonEvent(ZenonDataModelStatic model, CEintrag* pcEintrag, int cookie)
+        {
+            this.id = pcEintrag->Id;
+            this.cookie = cookie;
+            this.timeReceived = pcEintrag->TimeReceived;
+            model.Variables.TryGetValue(pcEintrag->VariableId, out this.variable);
+            this.value = pcEintrag->Value;
+            this.text = new String(pcEintrag->Text.Data);
+            this.variableStatus = pcEintrag->VariableStatus;
+            this.userId = new String(pcEintrag->UserId.Data);
+            this.comment = new String(pcEintrag->Comment.Data);
+            this.computerName = new String(pcEintrag->ComputerName.Data);
+            model.AlarmGroups.TryGetValue(pcEintrag->AlarmGroup, out this.alarmGroup);
+            model.AlarmClasses.TryGetValue(pcEintrag->AlarmClass, out this.alarmClass);
+        }
+        #endregion Constructor
+
         #region Properties
 
         public int Id { get { return id; } }

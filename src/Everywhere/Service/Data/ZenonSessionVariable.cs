@@ -20,7 +20,7 @@ namespace Everywhere.Service.Data
         String identification;
         String resourcesLabel;
         String unit;
-        String equipmentGroupGuids;
+        internal String equipmentGroupGuids;
         double maximumValue;
         double minimumValue;
 
@@ -47,6 +47,8 @@ namespace Everywhere.Service.Data
             resourcesLabel = new String(pcVariable->m_pcVariable->PointerPoi()->GetResourceLabel().Data);
 
             unit = new String(pcVariable->GetUnitSymbol().Data);
+
+            ZenonInterop.VariableGetRange(pcVariable, out minimumValue, out maximumValue);
 
             this.m_pNativeVar = pcVariable;
         }

@@ -34,6 +34,59 @@ namespace Everywhere.Service.Service
         }
         #endregion
 
+        #region PublicMethods
+        /// <summary>
+        /// Accepts the request when the user name is "user@device" of a runtime user and the
+        /// password decrypts to that user's; finds or creates the session of this user name. Any
+        /// failure throws, so the client gets 401. The decrypted characters are cleared.
+        /// </summary>
+        public override unsafe void Validate(string userName, string password)
+        {
+            char[] chars = null;
+            char[] szPassword = null;
+
+            try
+            {
+                if (String.IsNullOrEmpty(userName) || password == null)
+                {
+                    throw new System.IdentityModel.Tokens.SecurityTokenException("No credentials.");
+                }
+
+                chars = _Decrypt(password);
+                // The runtime takes the password NUL-terminated.
+                szPassword = new char[chars.Length + 1];
+                Array.Copy(chars, szPassword, chars.Length);
+
+                fixed (char* pPassword = szPassword)
+                {
+                    ZenonDataServiceSession session = projectServiceContainer.GetSession(userName);
+
+                    if (session == null)
+                    {
+                        session = projectServiceContainer.CreateSession(userName, (ushort*)pPassword);
+                    }
+                    else if (!session.CheckPassword((ushort*)pPassword))
+                    {
+                        throw new System.IdentityModel.Tokens.SecurityTokenException("Unknown user or wrong password.");
+                    }
+
+                    session.Touch();
+                }
+            }
+            finally
+            {
+                if (chars != null)
+                {
+                    Array.Clear(chars, 0, chars.Length);
+                }
+                if (szPassword != null)
+                {
+                    Array.Clear(szPassword, 0, szPassword.Length);
+                }
+            }
+        }
+        #endregion
+
         #region PrivateMethod
         /// <summary>
         /// Turns a base64 RSA-encrypted password into characters; Convert throws FormatException on

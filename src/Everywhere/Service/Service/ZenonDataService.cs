@@ -177,8 +177,8 @@ namespace Everywhere.Service.Service
         }
 
         /// <summary>
-        /// Entity sets get full access, but service operations are read-only, so the POST
-        /// Invalidate is not granted by the "*" rule.
+        /// Entity sets get full access; AllRead lets clients call every service operation, the
+        /// POST Invalidate included.
         /// </summary>
         public static void InitializeService(DataServiceConfiguration config)
         {
