@@ -1,0 +1,54 @@
+using System;
+using Everywhere.Service;
+using Xunit;
+
+namespace Everywhere.Tests
+{
+    public class StartStopTests
+    {
+        [Fact]
+        public void StartLogsItsMessageAndAFailedStartLeavesNothingBehind()
+        {
+            Service.Stop();
+            ZenonRuntime.HostRuntime.Load(Service.Demo);
+
+            Assert.False(ZenonServiceControl.Start(Service.Port, "NoSuchCertificate", true));
+            Assert.NotEmpty(Service.LogLines("Starting Everywhere service failed with exception: Certificate 'NoSuchCertificate'"));
+            Assert.Null(ZenonServiceContainer.GetInstance());
+
+            Assert.True(ZenonServiceControl.Start(Service.Port, Service.Certificate, true));
+            Assert.NotEmpty(Service.LogLines("Everywhere service started on HTTPS port " + Service.Port + "."));
+            Assert.Equal(200, Service.Get("Variables").Status);
+            Service.Stop();
+        }
+
+        [Fact]
+        public void StopLogsItsMessageAndThePortNoLongerAnswers()
+        {
+            Service.Start(fresh: true);
+            Assert.Equal(200, Service.Call("GET", "PublicKey", null, root: Service.Root).Status);
+
+            Service.Stop();
+
+            Assert.NotEmpty(Service.LogLines("Everywhere service has been stopped."));
+            Assert.ThrowsAny<Exception>(() => Service.Call("GET", "PublicKey", null, root: Service.Root));
+        }
+
+        [Fact]
+        public void PublicKeyIsTheCertificatesKeyAndAnUnknownSetIsNotFound()
+        {
+            Service.Start();
+
+            Response response = Service.Call("GET", "PublicKey", null, root: Service.Root);
+
+            Assert.Equal(200, response.Status);
+            Assert.Single(response.Results);
+            Assert.Equal(0, (int)response.Results[0]["Id"]);
+            var store = new System.Security.Cryptography.X509Certificates.X509Store("My");
+            store.Open(System.Security.Cryptography.X509Certificates.OpenFlags.ReadOnly);
+            var certificate = store.Certificates.Find(System.Security.Cryptography.X509Certificates.X509FindType.FindBySubjectName, Service.Certificate, false)[0];
+            Assert.Equal(Convert.ToBase64String(certificate.GetPublicKey()), (string)response.Results[0]["Data"]);
+            Assert.Equal(404, Service.Call("GET", "NoSuchSet", null, root: Service.Root).Status);
+        }
+    }
+}
