@@ -86,14 +86,28 @@ namespace CDDataService
 
         public override bool IsContentTypeSupported(string contentType) { return true; }
 
+        /// <summary>
+        /// The request as a message with a &lt;Binary&gt; body marked raw: unlike Mono's own raw
+        /// message it can be printed and buffered, and the web formatter still hands it to the
+        /// operation as a Stream.
+        /// </summary>
         public override Message ReadMessage(ArraySegment<byte> buffer, BufferManager bufferManager, string contentType)
         {
-            return inner.ReadMessage(buffer, bufferManager, contentType);
+            var bytes = new byte[buffer.Count];
+            Buffer.BlockCopy(buffer.Array, buffer.Offset, bytes, 0, buffer.Count);
+            if (bufferManager != null)
+                bufferManager.ReturnBuffer(buffer.Array);
+            Message message = RawMessage.Create(bytes);
+            if (contentType != null)
+                message.Properties["ContentType"] = contentType;
+            return message;
         }
 
         public override Message ReadMessage(Stream stream, int maxSizeOfHeaders, string contentType)
         {
-            return inner.ReadMessage(stream, maxSizeOfHeaders, contentType);
+            var copy = new MemoryStream();
+            stream.CopyTo(copy);
+            return ReadMessage(new ArraySegment<byte>(copy.ToArray()), null, contentType);
         }
 
         public override void WriteMessage(Message message, Stream stream)
@@ -128,6 +142,14 @@ namespace CDDataService
             }
         }
 
+        /// <summary>A request message: the bytes as a Binary body, marked raw for the web formatter.</summary>
+        public static Message Create(byte[] body)
+        {
+            Message message = Message.CreateMessage(MessageVersion.None, null, new BinaryBodyWriter(body));
+            message.Properties[WebBodyFormatMessageProperty.Name] = new WebBodyFormatMessageProperty(WebContentFormat.Raw);
+            return message;
+        }
+
         /// <summary>A reply with the given status, content type (may be null) and body.</summary>
         public static Message Create(HttpStatusCode status, string contentType, byte[] body)
         {
@@ -157,6 +179,18 @@ namespace CDDataService
                 if (reader.LocalName == "Binary")
                     return Convert.FromBase64String(reader.ReadElementContentAsString());
                 return Encoding.UTF8.GetBytes(reader.ReadOuterXml());
+            }
+        }
+
+        /// <summary>The decoded bytes of a Binary body, or null for another body.</summary>
+        public static byte[] GetBinaryBody(Message message)
+        {
+            if (message.IsEmpty)
+                return null;
+            using (XmlDictionaryReader reader = message.GetReaderAtBodyContents())
+            {
+                reader.MoveToContent();
+                return reader.LocalName == "Binary" ? Convert.FromBase64String(reader.ReadElementContentAsString()) : null;
             }
         }
     }

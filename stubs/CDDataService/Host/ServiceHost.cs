@@ -114,6 +114,25 @@ namespace CDDataService.Host
             return new Selector(endpoint.Contract.Operations[0].Name);
         }
 
+        /// <summary>Mono's web formatter takes only its own raw messages; this one gives the body as a Stream.</summary>
+        protected override IDispatchMessageFormatter GetRequestDispatchFormatter(OperationDescription operationDescription, ServiceEndpoint endpoint)
+        {
+            return new StreamFormatter();
+        }
+
+        private class StreamFormatter : IDispatchMessageFormatter
+        {
+            public void DeserializeRequest(Message message, object[] parameters)
+            {
+                parameters[0] = new System.IO.MemoryStream(RawMessage.GetBinaryBody(message) ?? new byte[0], false);
+            }
+
+            public Message SerializeReply(MessageVersion messageVersion, object[] parameters, object result)
+            {
+                throw new NotSupportedException();
+            }
+        }
+
         private class Selector : WebHttpDispatchOperationSelector
         {
             private readonly string operation;
