@@ -138,7 +138,7 @@ namespace CDDataService
             {
                 writer.WriteStartElement("Binary");
                 writer.WriteBase64(data, 0, data.Length);
-                writer.WriteEndElement();
+                writer.WriteFullEndElement();
             }
         }
 

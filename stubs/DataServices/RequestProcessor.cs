@@ -522,7 +522,7 @@ namespace System.Data.Services
             {
                 writer.WriteStartElement("Binary");
                 writer.WriteBase64(data, 0, data.Length);
-                writer.WriteEndElement();
+                writer.WriteFullEndElement();
             }
         }
     }
