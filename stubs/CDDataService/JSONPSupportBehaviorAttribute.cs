@@ -85,7 +85,7 @@ namespace CDDataService
                 if (http.SuppressEntityBody || reply.IsEmpty)
                     return;
                 byte[] body = RawMessage.GetBody(reply);
-                string text = callback + "(" + Encoding.UTF8.GetString(body) + ");";
+                string text = callback + "(" + Encoding.UTF8.GetString(body) + ")";
                 Message wrapped = RawMessage.Create(http.StatusCode, null, text);
                 var wrappedHttp = (HttpResponseMessageProperty)wrapped.Properties[HttpResponseMessageProperty.Name];
                 foreach (string name in http.Headers.AllKeys)

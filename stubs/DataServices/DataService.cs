@@ -2,7 +2,6 @@
 // configuration, rights, exception, IUpdatable and the WCF contract every data service implements.
 namespace System.Data.Services
 {
-    using System.Collections.Concurrent;
     using System.Collections.Generic;
     using System.Data.Services.Common;
     using System.IO;
@@ -69,8 +68,8 @@ namespace System.Data.Services
 
     public class DataServiceConfiguration
     {
-        private static readonly ConcurrentDictionary<Type, DataServiceConfiguration> configurations =
-            new ConcurrentDictionary<Type, DataServiceConfiguration>();
+        private static readonly Dictionary<Type, DataServiceConfiguration> configurations =
+            new Dictionary<Type, DataServiceConfiguration>();
 
         private readonly Dictionary<string, EntitySetRights> setRights = new Dictionary<string, EntitySetRights>();
         private readonly Dictionary<string, ServiceOperationRights> operationRights = new Dictionary<string, ServiceOperationRights>();
@@ -112,24 +111,26 @@ namespace System.Data.Services
         /// <summary>The configuration of a service class: its static InitializeService, called once.</summary>
         internal static DataServiceConfiguration For(Type serviceType)
         {
-            return configurations.GetOrAdd(serviceType, type =>
+            DataServiceConfiguration config;
+            lock (configurations)
             {
-                var config = new DataServiceConfiguration();
-                MethodInfo initialize = type.GetMethod("InitializeService", BindingFlags.Public | BindingFlags.Static | BindingFlags.FlattenHierarchy,
+                if (configurations.TryGetValue(serviceType, out config))
+                    return config;
+                config = new DataServiceConfiguration();
+                MethodInfo initialize = serviceType.GetMethod("InitializeService", BindingFlags.Public | BindingFlags.Static | BindingFlags.FlattenHierarchy,
                     null, new[] { typeof(DataServiceConfiguration) }, null);
-                if (initialize != null)
+                try
                 {
-                    try
-                    {
+                    if (initialize != null)
                         initialize.Invoke(null, new object[] { config });
-                    }
-                    catch (TargetInvocationException e)
-                    {
-                        throw e.InnerException;
-                    }
                 }
+                catch (TargetInvocationException e)
+                {
+                    throw e.InnerException;
+                }
+                configurations[serviceType] = config;
                 return config;
-            });
+            }
         }
     }
 
