@@ -77,8 +77,6 @@ namespace System.Data.Services
 
         public DataServiceBehavior DataServiceBehavior { get { return behavior; } }
 
-        public bool UseVerboseErrors { get; set; }
-
         /// <summary>Sets the rights on one entity set, or on all of them with "*".</summary>
         public void SetEntitySetAccessRule(string name, EntitySetRights rights)
         {

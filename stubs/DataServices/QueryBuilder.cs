@@ -483,8 +483,6 @@ namespace System.Data.Services
                 throw Lexer.Syntax(source);
             Expression result = literal ? (Expression)Expression.Constant(token is DBNull ? null : token) : Path(((Word)token).Text);
             Advance();
-            if (!literal && IsSymbol("(") && result is MemberExpression == false)
-                throw new DataServiceException(400, "Functions are not supported in '" + source + "'.");
             return result;
         }
 
