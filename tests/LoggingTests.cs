@@ -18,8 +18,9 @@ namespace Everywhere.Tests
 
                 HostRuntime.LogMask = mask | (int)LogLevel.Debug;
                 Service.Get("Variables(2)", "operator@debug");
-                Assert.Single(Service.LogLines("(operator@debug) 'GET: " + Service.Root + "Demo/Variables(2)'"));
-                Assert.Single(Service.LogLines("(operator@debug) 'GET: " + Service.Root + "Demo/Variables(2)' => OK"));
+                string[] lines = Service.LogLines("(operator@debug) 'GET: " + Service.Root + "Demo/Variables(2)'");
+                Assert.Equal(2, lines.Length);
+                Assert.EndsWith("Variables(2)' => OK", lines[1]);
 
                 HostRuntime.LogMask = mask | (int)(LogLevel.Debug | LogLevel.DeepDebug);
                 Service.Call("POST", "OnlineVariables", "operator@deep", body: "{\"Id\":4}");

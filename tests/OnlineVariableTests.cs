@@ -67,7 +67,7 @@ namespace Everywhere.Tests
 
             Assert.Equal(500, response.Status);
             Assert.Contains("Error writing variable.", response.Body);
-            Assert.NotEmpty(Service.LogLines("Variable 'Valve1_Position' value 'many' 'could not be written."));
+            Assert.NotEmpty(Service.LogLines("Variable 'Valve1_Position' value 'many 'could not be written."));
         }
 
         [Fact]

@@ -13,8 +13,8 @@ namespace Everywhere.Tests
         {
             get
             {
-                var field = typeof(ZenonServiceContainer).GetField("projectServices", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance);
-                return ((System.Collections.Generic.Dictionary<string, ZenonProjectServiceContainer>)field.GetValue(ZenonServiceContainer.GetInstance()))["Demo"];
+                var projectServices = typeof(ZenonServiceContainer).GetField("projectServices", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance);
+                return ((System.Collections.Generic.Dictionary<string, ZenonProjectServiceContainer>)projectServices.GetValue(ZenonServiceContainer.GetInstance()))["Demo"];
             }
         }
 
