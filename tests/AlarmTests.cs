@@ -1,7 +1,7 @@
 using System.Linq;
 using Newtonsoft.Json.Linq;
 using Xunit;
-using ZenonRuntime;
+using RuntimeStandIn;
 
 namespace Everywhere.Tests
 {

@@ -1,6 +1,6 @@
 using Everywhere.Service.Interop;
 using Xunit;
-using ZenonRuntime;
+using RuntimeStandIn;
 
 namespace Everywhere.Tests
 {

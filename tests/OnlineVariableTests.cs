@@ -3,7 +3,7 @@ using System.Reflection;
 using Everywhere.Service.Data;
 using Newtonsoft.Json.Linq;
 using Xunit;
-using ZenonRuntime;
+using RuntimeStandIn;
 
 namespace Everywhere.Tests
 {

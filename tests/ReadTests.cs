@@ -2,7 +2,7 @@ using System;
 using System.Linq;
 using Newtonsoft.Json.Linq;
 using Xunit;
-using ZenonRuntime;
+using RuntimeStandIn;
 
 namespace Everywhere.Tests
 {

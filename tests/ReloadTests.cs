@@ -2,7 +2,7 @@ using System.IO;
 using System.Linq;
 using Everywhere.Service;
 using Xunit;
-using ZenonRuntime;
+using RuntimeStandIn;
 
 namespace Everywhere.Tests
 {

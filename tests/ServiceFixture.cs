@@ -9,7 +9,7 @@ using System.Text;
 using Everywhere.Service;
 using Newtonsoft.Json.Linq;
 using Xunit;
-using ZenonRuntime;
+using RuntimeStandIn;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
 

@@ -3,7 +3,7 @@ using System.Threading;
 using Everywhere.Service;
 using Everywhere.Service.Service;
 using Xunit;
-using ZenonRuntime;
+using RuntimeStandIn;
 
 namespace Everywhere.Tests
 {

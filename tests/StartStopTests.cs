@@ -10,7 +10,7 @@ namespace Everywhere.Tests
         public void StartLogsItsMessageAndAFailedStartLeavesNothingBehind()
         {
             Service.Stop();
-            ZenonRuntime.HostRuntime.Load(Service.Demo);
+            RuntimeStandIn.HostRuntime.Load(Service.Demo);
 
             Assert.False(ZenonServiceControl.Start(Service.Port, "NoSuchCertificate", true));
             Assert.NotEmpty(Service.LogLines("Starting Everywhere service failed with exception: Certificate 'NoSuchCertificate'"));

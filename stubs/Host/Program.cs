@@ -9,7 +9,7 @@ using System.Linq;
 using System.Threading;
 using Everywhere.Service;
 using Everywhere.Service.Interop;
-using ZenonRuntime;
+using RuntimeStandIn;
 
 namespace Host
 {

@@ -11,7 +11,7 @@ using System.Xml.Linq;
 using ATL;
 using Everywhere.Service.Interop;
 
-namespace ZenonRuntime
+namespace RuntimeStandIn
 {
     internal unsafe class RtVariable
     {

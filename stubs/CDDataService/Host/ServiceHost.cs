@@ -82,7 +82,7 @@ namespace CDDataService.Host
         }
 
         /// <summary>Closes the host; its address stops answering.</summary>
-        public new void Dispose()
+        public void Dispose()
         {
             try
             {

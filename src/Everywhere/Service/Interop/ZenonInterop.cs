@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using ATL;
-using ZenonRuntime;
+using RuntimeStandIn;
 
 namespace Everywhere.Service.Interop
 {
