@@ -6,18 +6,26 @@ set -e
 CN="${1:-EverywhereTest}"
 DIR="$(mktemp -d)"
 trap 'rm -rf "$DIR"' EXIT
-openssl req -x509 -newkey rsa:2048 -nodes -days 3650 -subj "/CN=$CN" \
-    -keyout "$DIR/key.pem" -out "$DIR/cert.pem" 2>/dev/null
-openssl x509 -in "$DIR/cert.pem" -outform DER -out "$DIR/cert.cer"
-openssl pkcs12 -export -in "$DIR/cert.pem" -inkey "$DIR/key.pem" -out "$DIR/cert.pfx" -passout pass: \
-    -keypbe PBE-SHA1-3DES -certpbe PBE-SHA1-3DES -macalg sha1
-# Remove earlier certificates of this subject, by their hash.
-for H in $(certmgr -list -c My 2>/dev/null | awk -v s="CN=$CN" \
-        '/Subject Name:/ { m = ($3 == s) } /Unique Hash:/ && m { print $3 }'); do
-    yes | certmgr -del -c My "$H" >/dev/null 2>&1 || true
+# Mono does not always tie the imported key to the certificate at once: check, and try again.
+for TRY in 1 2 3; do
+    openssl req -x509 -newkey rsa:2048 -nodes -days 3650 -subj "/CN=$CN" \
+        -keyout "$DIR/key.pem" -out "$DIR/cert.pem" 2>/dev/null
+    openssl x509 -in "$DIR/cert.pem" -outform DER -out "$DIR/cert.cer"
+    openssl pkcs12 -export -in "$DIR/cert.pem" -inkey "$DIR/key.pem" -out "$DIR/cert.pfx" -passout pass: \
+        -keypbe PBE-SHA1-3DES -certpbe PBE-SHA1-3DES -macalg sha1
+    # Remove earlier certificates of this subject, by their hash.
+    for H in $(certmgr -list -c My 2>/dev/null | awk -v s="CN=$CN" \
+            '/Subject Name:/ { m = ($3 == s) } /Unique Hash:/ && m { print $3 }'); do
+        yes | certmgr -del -c My "$H" >/dev/null 2>&1 || true
+    done
+    yes | certmgr -add -c My "$DIR/cert.cer" >/dev/null
+    yes | certmgr -importKey -c -p "" My "$DIR/cert.pfx" >/dev/null
+    X=System.Security.Cryptography.X509Certificates
+    csharp -e "new System.Func<bool>(() => { var s = new $X.X509Store(\"My\"); s.Open($X.OpenFlags.ReadOnly);
+        foreach (var c in s.Certificates.Find($X.X509FindType.FindBySubjectName, \"$CN\", false))
+            if (!c.HasPrivateKey) return false; return true; })()" | grep -q true && break
+    echo "key not tied to the certificate; trying again" >&2
 done
-yes | certmgr -add -c My "$DIR/cert.cer" >/dev/null
-yes | certmgr -importKey -c -p "" My "$DIR/cert.pfx" >/dev/null
 # Mono's HttpListener looks for PORT.cer (DER) and PORT.pvk next to each other.
 HL="$HOME/.config/.mono/httplistener"
 mkdir -p "$HL"
