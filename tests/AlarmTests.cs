@@ -7,7 +7,7 @@ namespace Everywhere.Tests
 {
     public class AlarmTests
     {
-        private static string Key(JToken alarm)
+        internal static string Key(JToken alarm)
         {
             return "Alarms(Id=" + (int)alarm["Id"] + ",TimeReceived=" + (string)alarm["TimeReceived"] + "L)";
         }
@@ -91,18 +91,6 @@ namespace Everywhere.Tests
 
             Assert.NotEmpty(Service.LogLines("Acknowledging alarm failed (Batch_Name, " + id));
             Assert.NotEmpty(Service.LogLines("Setting alarm comment failed (Batch_Name, " + id));
-        }
-
-        [Fact]
-        public void WithoutWriteAccessAlarmUpdatesAreRefused()
-        {
-            Service.Start(writeAccess: false);
-            JToken alarm = Service.Get("Alarms").Results.Single(a => (int)a["Id"] == 2);
-
-            Assert.Equal(403, Service.Call("PUT", Key(alarm), body: "{\"Acknowledged\":true}").Status);
-
-            Assert.False((bool)Service.Get(Key(alarm)).D["Acknowledged"]);
-            Service.Stop();
         }
     }
 }

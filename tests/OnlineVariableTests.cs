@@ -71,15 +71,18 @@ namespace Everywhere.Tests
         }
 
         [Fact]
-        public void WithoutWriteAccessValueWritesAreRefused()
+        public void WithoutWriteAccessValueWritesAndAlarmUpdatesAreRefused()
         {
             Service.Start(writeAccess: false);
             Service.Call("POST", "OnlineVariables", "operator@readonly", body: "{\"Id\":3}");
             string before = HostRuntime.GetValue("Valve1_Position");
+            JToken alarm = Service.Get("Alarms", "operator@readonly").Results.Single(a => (int)a["Id"] == 2);
 
             Assert.Equal(403, Service.Call("PUT", "OnlineVariables(3)", "operator@readonly", body: "{\"Value\":\"7\"}").Status);
+            Assert.Equal(403, Service.Call("PUT", AlarmTests.Key(alarm), "operator@readonly", body: "{\"Acknowledged\":true}").Status);
 
             Assert.Equal(before, HostRuntime.GetValue("Valve1_Position"));
+            Assert.False((bool)Service.Get(AlarmTests.Key(alarm), "operator@readonly").D["Acknowledged"]);
             Service.Stop();
         }
 
