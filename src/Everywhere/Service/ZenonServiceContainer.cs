@@ -215,6 +215,14 @@ namespace Everywhere.Service
         public void OnPreProjectReload(String projectName)
         {
             Debug.Assert(ZenonInterop.IsInMainThread(), "OnPreReload is expected to be executed from main thread only !!!");
+            EnterDataModelWriteLock();
+        }
+
+        /// <summary>
+        /// Waits until every open read has ended, pumping messages meanwhile.
+        /// </summary>
+        private void EnterDataModelWriteLock()
+        {
             while (!dataModelLock.TryEnterWriteLock(100))
             {
                 Application.DoEvents();
@@ -256,10 +264,7 @@ namespace Everywhere.Service
             {
                 if (projectService.CheckForExpiredSessions())
                 {
-                    while (!dataModelLock.TryEnterWriteLock(100))
-                    {
-                        Application.DoEvents();
-                    }
+                    EnterDataModelWriteLock();
 
                     try
                     {
