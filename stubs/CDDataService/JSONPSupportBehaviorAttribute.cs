@@ -4,34 +4,16 @@
 namespace CDDataService
 {
     using System;
-    using System.Collections.ObjectModel;
     using System.Linq;
     using System.Net;
     using System.ServiceModel;
     using System.ServiceModel.Channels;
-    using System.ServiceModel.Description;
     using System.ServiceModel.Dispatcher;
     using System.Text;
 
-    [AttributeUsage(AttributeTargets.Class)]
-    public class JSONPSupportBehaviorAttribute : Attribute, IServiceBehavior
+    public class JSONPSupportBehaviorAttribute : CustomMessageInspectorBehaviorAttribute
     {
-        public void AddBindingParameters(ServiceDescription serviceDescription, ServiceHostBase serviceHostBase,
-            Collection<ServiceEndpoint> endpoints, BindingParameterCollection bindingParameters) { }
-
-        public void ApplyDispatchBehavior(ServiceDescription serviceDescription, ServiceHostBase serviceHostBase)
-        {
-            foreach (ChannelDispatcherBase dispatcherBase in serviceHostBase.ChannelDispatchers)
-            {
-                var dispatcher = dispatcherBase as ChannelDispatcher;
-                if (dispatcher == null)
-                    continue;
-                foreach (EndpointDispatcher endpoint in dispatcher.Endpoints)
-                    endpoint.DispatchRuntime.MessageInspectors.Add(new JsonpInspector());
-            }
-        }
-
-        public void Validate(ServiceDescription serviceDescription, ServiceHostBase serviceHostBase) { }
+        public JSONPSupportBehaviorAttribute() : base(typeof(JsonpInspector)) { }
 
         private class JsonpInspector : IDispatchMessageInspector
         {
