@@ -66,16 +66,21 @@ namespace Everywhere.Tests
             lock (Log) return Log.Where(l => l.Contains(contains)).ToArray();
         }
 
-        /// <summary>
-        /// The client's half of the sign-in: RSA-OAEP with the service's public key, in Base64.
-        /// </summary>
-        public static string Encrypt(string password)
+        public static X509Certificate2 FindCertificate()
         {
             X509Store store = new X509Store(StoreName.My, StoreLocation.CurrentUser);
             store.Open(OpenFlags.ReadOnly);
             X509Certificate2 certificate = store.Certificates.Find(X509FindType.FindBySubjectName, Certificate, false)[0];
             store.Close();
-            RSACryptoServiceProvider rsa = (RSACryptoServiceProvider)certificate.PublicKey.Key;
+            return certificate;
+        }
+
+        /// <summary>
+        /// The client's half of the sign-in: RSA-OAEP with the service's public key, in Base64.
+        /// </summary>
+        public static string Encrypt(string password)
+        {
+            RSACryptoServiceProvider rsa = (RSACryptoServiceProvider)FindCertificate().PublicKey.Key;
             return Convert.ToBase64String(rsa.Encrypt(Encoding.UTF8.GetBytes(password), true));
         }
 

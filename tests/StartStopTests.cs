@@ -44,10 +44,7 @@ namespace Everywhere.Tests
             Assert.Equal(200, response.Status);
             Assert.Single(response.Results);
             Assert.Equal(0, (int)response.Results[0]["Id"]);
-            var store = new System.Security.Cryptography.X509Certificates.X509Store("My");
-            store.Open(System.Security.Cryptography.X509Certificates.OpenFlags.ReadOnly);
-            var certificate = store.Certificates.Find(System.Security.Cryptography.X509Certificates.X509FindType.FindBySubjectName, Service.Certificate, false)[0];
-            Assert.Equal(Convert.ToBase64String(certificate.GetPublicKey()), (string)response.Results[0]["Data"]);
+            Assert.Equal(Convert.ToBase64String(Service.FindCertificate().GetPublicKey()), (string)response.Results[0]["Data"]);
             Assert.Equal(404, Service.Call("GET", "NoSuchSet", null, root: Service.Root).Status);
         }
     }
