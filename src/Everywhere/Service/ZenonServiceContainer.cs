@@ -242,7 +242,10 @@ namespace Everywhere.Service
 
                 if (projectServices.TryGetValue(projectName, out projectService))
                 {
-                    projectService.Reload(ZenonInterop.ProjectGetByName(projectName));
+                    lock (projectService)
+                    {
+                        projectService.Reload(ZenonInterop.ProjectGetByName(projectName));
+                    }
                 }
             }
             finally
@@ -256,7 +259,8 @@ namespace Everywhere.Service
 
         /// <summary>
         /// Removes the expired sessions of each project that has some, once the open requests
-        /// have ended; new requests wait meanwhile.
+        /// have ended. New data requests wait for the read lock meanwhile; sign-in waits only while
+        /// the sessions are removed under the project container's lock.
         /// </summary>
         public void RemoveExpiredSessions()
         {
