@@ -1,6 +1,6 @@
 // Stand-in for the host runtime: the members of its native objects and strings. Every object is
 // an unmanaged block of the struct's declared Size, reached only by pointer; members read and
-// write at fixed offsets inside the block (no fields are added to the partial structs).
+// write at fixed offsets inside the block (the partial structs get no instance fields).
 using System;
 using System.Runtime.InteropServices;
 using System.Threading;
@@ -88,14 +88,13 @@ namespace ATL
     }
 }
 
-/// <summary>Project: name at 0, change counter at 8.</summary>
+/// <summary>Project: name at 0.</summary>
 internal unsafe partial struct CProjektRT
 {
-    internal const int oName = 0, oCounter = 8;
+    internal const int oName = 0;
     internal static readonly int[] Handles = { oName };
     byte* B { get { fixed (CProjektRT* p = &this) return (byte*)p; } }
     internal NativeHandle Name { get { return *Module1.H(B, oName); } }
-    internal int ChangeCounter { get { return *Module1.At<int>(B, oCounter); } }
 }
 
 /// <summary>Runtime variable: id, static part, unit, current value (text), timestamp, status.</summary>
@@ -210,12 +209,11 @@ internal unsafe partial struct CEintrag
     internal NativeHandle ComputerName { get { return *Module1.H(B, oComputer); } }
 }
 
-/// <summary>Connection: name at 0, the callback parameter (a GCHandle IntPtr) at 8.</summary>
+/// <summary>Connection: the callback parameter (a GCHandle IntPtr) at 0.</summary>
 internal unsafe partial struct CVerbindung
 {
-    internal const int oName = 0, oParam = 8;
-    internal static readonly int[] Handles = { oName };
+    internal const int oParam = 0;
+    internal static readonly int[] Handles = { };
     byte* B { get { fixed (CVerbindung* p = &this) return (byte*)p; } }
-    internal NativeHandle Name { get { return *Module1.H(B, oName); } }
     internal IntPtr CallbackParam { get { return *Module1.At<IntPtr>(B, oParam); } }
 }

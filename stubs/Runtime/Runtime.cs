@@ -16,12 +16,10 @@ namespace RuntimeStandIn
     internal unsafe class RtVariable
     {
         public CVariableRT* P;
-        public CVariableBase* Base;
-        public CVarPar* Par;
         public string Name, Groups;
         public int AlarmGroup, AlarmClass;
         public int Id { get { return P->AID; } }
-        public int Type { get { return Base->Type; } }
+        public int Type { get { return P->m_pcVariable->Type; } }
     }
 
     internal unsafe class RtGroup
@@ -86,7 +84,6 @@ namespace RuntimeStandIn
         public int NextCookie()
         {
             if (++Counter == 0) Counter = 1;
-            *Module1.At<int>(P, CProjektRT.oCounter) = Counter;
             return Counter;
         }
 
@@ -103,8 +100,8 @@ namespace RuntimeStandIn
     }
 
     /// <summary>
-    /// The runtime's public-to-assembly API for the Host program and the tests. Every access to
-    /// the state holds Sync; callbacks into the service run outside it.
+    /// The runtime's public-to-assembly API for the Host program and the tests. Changes to the
+    /// loaded projects hold Sync; callbacks into the service run outside it.
     /// </summary>
     internal static unsafe class HostRuntime
     {
@@ -130,12 +127,11 @@ namespace RuntimeStandIn
 
         internal static long Now { get { return DateTimeOffset.UtcNow.ToUnixTimeMilliseconds(); } }
 
-        /// <summary>Loads every project of the file (root Project, or Projects holding several);
-        /// records the calling thread as the main thread.</summary>
+        /// <summary>Loads the project of the file; records the calling thread as the main thread.</summary>
         internal static void Load(string path)
         {
             var loaded = Read(path);
-            lock (Sync) Projects.AddRange(loaded);
+            lock (Sync) Projects.Add(loaded);
             SetMainThread();
         }
 
@@ -146,7 +142,7 @@ namespace RuntimeStandIn
         {
             RtProject old;
             lock (Sync) old = Projects.First(p => p.Name == projectName);
-            var fresh = Read(old.Path).First(p => p.Name == projectName);
+            var fresh = Read(old.Path);
             lock (Sync)
             {
                 foreach (var a in fresh.Alarms) Module1.FreeBlock((void*)a, CAlarm.Handles);
@@ -154,7 +150,6 @@ namespace RuntimeStandIn
                 fresh.Alarms = old.Alarms; fresh.Events = old.Events;
                 old.Alarms = new List<IntPtr>(); old.Events = new List<IntPtr>();
                 fresh.Counter = old.Counter;
-                *Module1.At<int>(fresh.P, CProjektRT.oCounter) = fresh.Counter;
                 old.Connections.Clear();
                 Projects[Projects.IndexOf(old)] = fresh;
                 retired.Add(old);
@@ -380,18 +375,13 @@ namespace RuntimeStandIn
         static long L(XElement e, string name) { return long.Parse(S(e, name, "0"), CultureInfo.InvariantCulture); }
         static double D(XElement e, string name, double dflt) { var s = S(e, name, null); return s == null ? dflt : double.Parse(s, CultureInfo.InvariantCulture); }
 
-        static List<RtProject> Read(string path)
+        static RtProject Read(string path)
         {
-            var root = XDocument.Load(path).Root;
-            var list = new List<RtProject>();
-            foreach (var x in root.Name.LocalName == "Project" ? new[] { root } : root.Elements("Project"))
-            {
-                var p = new RtProject { Name = S(x, "name"), Path = path };
-                try { ReadProject(p, x); }
-                catch { p.Free(); throw; }
-                list.Add(p);
-            }
-            return list;
+            var x = XDocument.Load(path).Root;
+            var p = new RtProject { Name = S(x, "name"), Path = path };
+            try { ReadProject(p, x); }
+            catch { p.Free(); throw; }
+            return p;
         }
 
         static void ReadProject(RtProject p, XElement x)
@@ -404,24 +394,24 @@ namespace RuntimeStandIn
                 var v = new RtVariable { Name = S(e, "name"), Groups = S(e, "groups"),
                     AlarmGroup = (int)L(e, "alarmGroup"), AlarmClass = (int)L(e, "alarmClass") };
                 v.P = (CVariableRT*)p.Alloc(sizeof(CVariableRT), CVariableRT.Handles);
-                v.Base = (CVariableBase*)p.Alloc(sizeof(CVariableBase), CVariableBase.Handles);
-                v.Par = (CVarPar*)p.Alloc(sizeof(CVarPar), CVarPar.Handles);
+                var b = (CVariableBase*)p.Alloc(sizeof(CVariableBase), CVariableBase.Handles);
+                var par = (CVarPar*)p.Alloc(sizeof(CVarPar), CVarPar.Handles);
                 int type = Array.IndexOf(new[] { "int", "double", "bool", "string" }, S(e, "type", "double")) + 1;
                 if (type == 0) throw new FormatException("Variable " + v.Name + ": unknown type " + S(e, "type"));
                 *Module1.At<int>(v.P, CVariableRT.oId) = (int)L(e, "id");
-                *(CVariableBase**)Module1.At<long>(v.P, CVariableRT.oBase) = v.Base;
+                *(CVariableBase**)Module1.At<long>(v.P, CVariableRT.oBase) = b;
                 Module1.Set(Module1.H(v.P, CVariableRT.oUnit), S(e, "unit"));
                 if (!Convert(type, S(e, "value"), out string value)) throw new FormatException("Variable " + v.Name + ": bad value");
                 Module1.Set(Module1.H(v.P, CVariableRT.oValue), value);
                 *Module1.At<long>(v.P, CVariableRT.oTime) = e.Attribute("time") != null ? L(e, "time") : Now;
                 *Module1.At<long>(v.P, CVariableRT.oStatus) = L(e, "status");
-                Module1.Set(Module1.H(v.Base, CVariableBase.oName), v.Name);
-                *(CVarPar**)Module1.At<long>(v.Base, CVariableBase.oPar) = v.Par;
-                Module1.Set(Module1.H(v.Base, CVariableBase.oIdent), S(e, "identification"));
-                *Module1.At<double>(v.Base, CVariableBase.oMin) = D(e, "min", 0);
-                *Module1.At<double>(v.Base, CVariableBase.oMax) = D(e, "max", 0);
-                *Module1.At<int>(v.Base, CVariableBase.oType) = type;
-                Module1.Set(Module1.H(v.Par, CVarPar.oLabel), S(e, "label"));
+                Module1.Set(Module1.H(b, CVariableBase.oName), v.Name);
+                *(CVarPar**)Module1.At<long>(b, CVariableBase.oPar) = par;
+                Module1.Set(Module1.H(b, CVariableBase.oIdent), S(e, "identification"));
+                *Module1.At<double>(b, CVariableBase.oMin) = D(e, "min", 0);
+                *Module1.At<double>(b, CVariableBase.oMax) = D(e, "max", 0);
+                *Module1.At<int>(b, CVariableBase.oType) = type;
+                Module1.Set(Module1.H(par, CVarPar.oLabel), S(e, "label"));
                 p.Variables.Add(v);
             }
             foreach (var m in x.Elements("EquipmentModel")) p.Models.Add(ReadGroup(p, m, sizeof(CSystemModel)));

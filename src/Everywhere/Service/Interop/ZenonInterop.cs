@@ -30,8 +30,14 @@ namespace Everywhere.Service.Interop
                 return;
             }
             HostRuntime.Log(level, message);
-            if (!string.IsNullOrEmpty(requestBody)) HostRuntime.Log(level, "Request body: " + requestBody);
-            if (!string.IsNullOrEmpty(responseBody)) HostRuntime.Log(level, "Response body: " + responseBody);
+            if (!string.IsNullOrEmpty(requestBody))
+            {
+                HostRuntime.Log(level, "Request body: " + requestBody);
+            }
+            if (!string.IsNullOrEmpty(responseBody))
+            {
+                HostRuntime.Log(level, "Response body: " + responseBody);
+            }
         }
 
         public static bool IsLogLevelEnabled(LogLevel level)
@@ -48,12 +54,18 @@ namespace Everywhere.Service.Interop
         #region Projects
         public static int ProjectCount()
         {
-            lock (HostRuntime.Sync) return HostRuntime.Projects.Count;
+            lock (HostRuntime.Sync)
+            {
+                return HostRuntime.Projects.Count;
+            }
         }
 
         public static CProjektRT* ProjectGet(int index)
         {
-            lock (HostRuntime.Sync) return index >= 0 && index < HostRuntime.Projects.Count ? HostRuntime.Projects[index].P : null;
+            lock (HostRuntime.Sync)
+            {
+                return index >= 0 && index < HostRuntime.Projects.Count ? HostRuntime.Projects[index].P : null;
+            }
         }
 
         public static string ProjectGetName(CProjektRT* project)
@@ -71,15 +83,25 @@ namespace Everywhere.Service.Interop
         public static bool UserCheckPassword(CProjektRT* project, string userId, ushort* password)
         {
             RtProject p = HostRuntime.Find(project);
-            if (p == null || userId == null || password == null) return false;
-            lock (HostRuntime.Sync) return p.Users.TryGetValue(userId, out string pw) && pw == new string((char*)password);
+            string pw;
+            if (p == null || userId == null || password == null)
+            {
+                return false;
+            }
+            lock (HostRuntime.Sync)
+            {
+                return p.Users.TryGetValue(userId, out pw) && pw == new string((char*)password);
+            }
         }
         #endregion Projects
 
         #region Static project data
         public static void VariablesGet(CProjektRT* project, IVariableContainer container)
         {
-            foreach (RtVariable v in Snapshot(project, p => p.Variables)) container.Add(v.P, v.Groups);
+            foreach (RtVariable v in Snapshot(project, p => p.Variables))
+            {
+                container.Add(v.P, v.Groups);
+            }
         }
 
         public static NativeHandle VariableGetIdentification(CVariableRT* variable)
@@ -114,93 +136,142 @@ namespace Everywhere.Service.Interop
 
         public static void AlarmGroupsGet(CProjektRT* project, IAlarmGroupClassContainer container)
         {
-            foreach (var g in Snapshot(project, p => p.AlarmGroups)) container.Add((CGruppe*)g.Key, g.Value);
+            foreach (KeyValuePair<IntPtr, string> g in Snapshot(project, p => p.AlarmGroups))
+            {
+                container.Add((CGruppe*)g.Key, g.Value);
+            }
         }
 
         public static void AlarmClassesGet(CProjektRT* project, IAlarmGroupClassContainer container)
         {
-            foreach (var g in Snapshot(project, p => p.AlarmClasses)) container.Add((CGruppe*)g.Key, g.Value);
+            foreach (KeyValuePair<IntPtr, string> g in Snapshot(project, p => p.AlarmClasses))
+            {
+                container.Add((CGruppe*)g.Key, g.Value);
+            }
         }
 
         public static void ArchivesGet(CProjektRT* project, IArchiveContainer container)
         {
-            foreach (RtArchive a in Snapshot(project, p => p.Archives)) container.Add(a.Id, a.Name);
+            foreach (RtArchive a in Snapshot(project, p => p.Archives))
+            {
+                container.Add(a.Id, a.Name);
+            }
         }
 
         public static void ArchiveValuesGet(CProjektRT* project, string archiveId, long from, long to, IArchiveValueContainer container)
         {
             RtProject p = HostRuntime.Find(project);
-            var values = new List<Tuple<RtArchiveValue, RtVariable>>();
-            if (p == null) return;
+            RtArchive a;
+            RtVariable variable;
+            if (p == null)
+            {
+                return;
+            }
             lock (HostRuntime.Sync)
             {
-                RtArchive a = p.Archives.FirstOrDefault(x => x.Id == archiveId);
-                if (a == null) return;
+                a = p.Archives.FirstOrDefault(x => x.Id == archiveId);
+                if (a == null)
+                {
+                    return;
+                }
                 foreach (RtArchiveValue v in a.Values)
-                    if (from <= v.Timestamp && v.Timestamp <= to) values.Add(Tuple.Create(v, p.Variable(v.VariableId)));
+                {
+                    if (from <= v.Timestamp && v.Timestamp <= to)
+                    {
+                        variable = p.Variable(v.VariableId);
+                        container.Add(v.VariableId, variable == null ? "" : variable.Name, v.Timestamp, v.Status,
+                            v.Value, variable == null ? HostRuntime.TypeString : variable.Type);
+                    }
+                }
             }
-            foreach (var v in values)
-                container.Add(v.Item1.VariableId, v.Item2 == null ? "" : v.Item2.Name, v.Item1.Timestamp, v.Item1.Status,
-                    v.Item1.Value, v.Item2 == null ? HostRuntime.TypeString : v.Item2.Type);
         }
 
         /// <summary>A copy of one of the project's lists, taken under the runtime's lock.</summary>
         static List<T> Snapshot<T>(CProjektRT* project, Func<RtProject, List<T>> list)
         {
             RtProject p = HostRuntime.Find(project);
-            if (p == null) return new List<T>();
-            lock (HostRuntime.Sync) return new List<T>(list(p));
+            if (p == null)
+            {
+                return new List<T>();
+            }
+            lock (HostRuntime.Sync)
+            {
+                return new List<T>(list(p));
+            }
         }
         #endregion Static project data
 
         #region Alarms and events
-        /// <summary>Cookie 0 gives all; otherwise the entries changed after the cookie (wrap-safe).</summary>
+        /// <summary>
+        /// Cookie 0 gives all; otherwise the entries changed after the cookie (wrap-safe). The
+        /// container copies each entry under the runtime's lock, before an acknowledge can free
+        /// its strings.
+        /// </summary>
         public static void AlarmsGet(CProjektRT* project, int cookie, IAlarmContainer container)
         {
             RtProject p = HostRuntime.Find(project);
-            if (p == null) return;
-            List<IntPtr> changed;
-            int current;
+            if (p == null)
+            {
+                return;
+            }
             lock (HostRuntime.Sync)
             {
-                changed = p.Alarms.Where(a => cookie == 0 || ((CAlarm*)a)->Cookie - cookie > 0).ToList();
-                current = p.Counter;
+                foreach (IntPtr a in p.Alarms)
+                {
+                    if (cookie == 0 || ((CAlarm*)a)->Cookie - cookie > 0)
+                    {
+                        container.Add((CAlarm*)a, p.Counter);
+                    }
+                }
             }
-            foreach (IntPtr a in changed) container.Add((CAlarm*)a, current);
         }
 
         public static void EventsGet(CProjektRT* project, int cookie, IEventContainer container)
         {
             RtProject p = HostRuntime.Find(project);
-            if (p == null) return;
-            List<IntPtr> changed;
-            int current;
+            if (p == null)
+            {
+                return;
+            }
             lock (HostRuntime.Sync)
             {
-                changed = p.Events.Where(e => cookie == 0 || ((CEintrag*)e)->Cookie - cookie > 0).ToList();
-                current = p.Counter;
+                foreach (IntPtr e in p.Events)
+                {
+                    if (cookie == 0 || ((CEintrag*)e)->Cookie - cookie > 0)
+                    {
+                        container.Add((CEintrag*)e, p.Counter);
+                    }
+                }
             }
-            foreach (IntPtr e in changed) container.Add((CEintrag*)e, current);
         }
 
         public static bool AlarmAcknowledge(CProjektRT* project, uint id, uint timeReceivedSeconds, bool acknowledge,
             string comment, string user, string computerName)
         {
             RtProject p = HostRuntime.Find(project);
-            if (p == null) return false;
+            if (p == null)
+            {
+                return false;
+            }
             lock (HostRuntime.Sync)
             {
                 foreach (IntPtr x in p.Alarms)
                 {
                     CAlarm* a = (CAlarm*)x;
-                    if ((uint)a->Id != id || (uint)(a->TimeReceived / 1000) != timeReceivedSeconds) continue;
+                    if ((uint)a->Id != id || (uint)(a->TimeReceived / 1000) != timeReceivedSeconds)
+                    {
+                        continue;
+                    }
                     if (acknowledge)
                     {
                         *Module1.At<long>(a, CAlarm.oAcknowledged) = HostRuntime.Now;
                         Module1.Set(Module1.H(a, CAlarm.oUser), user);
                         Module1.Set(Module1.H(a, CAlarm.oComputer), computerName);
                     }
-                    if (comment != null) Module1.Set(Module1.H(a, CAlarm.oComment), comment);
+                    if (comment != null)
+                    {
+                        Module1.Set(Module1.H(a, CAlarm.oComment), comment);
+                    }
                     *Module1.At<int>(a, CAlarm.oCookie) = p.NextCookie();
                     return true;
                 }
@@ -220,13 +291,16 @@ namespace Everywhere.Service.Interop
         public static CVerbindung* ProjectAddVerbindung(CProjektRT* project, string name, IntPtr callbackParam)
         {
             RtProject p = HostRuntime.Find(project);
-            if (p == null) return null;
+            RtConnection c;
+            if (p == null)
+            {
+                return null;
+            }
             lock (HostRuntime.Sync)
             {
-                if (!p.Connections.TryGetValue(name, out RtConnection c))
+                if (!p.Connections.TryGetValue(name, out c))
                 {
                     c = new RtConnection { Name = name, P = (CVerbindung*)p.Alloc(sizeof(CVerbindung), CVerbindung.Handles) };
-                    Module1.Set(Module1.H(c.P, CVerbindung.oName), name);
                     *Module1.At<IntPtr>(c.P, CVerbindung.oParam) = callbackParam;
                     p.Connections.Add(name, c);
                 }
@@ -237,10 +311,14 @@ namespace Everywhere.Service.Interop
         public static void ProjectRemoveVerbindung(CProjektRT* project, string name)
         {
             RtProject p = HostRuntime.Find(project);
-            if (p == null) return;
+            RtConnection c;
+            if (p == null)
+            {
+                return;
+            }
             lock (HostRuntime.Sync)
             {
-                if (p.Connections.TryGetValue(name, out RtConnection c))
+                if (p.Connections.TryGetValue(name, out c))
                 {
                     p.Connections.Remove(name);
                     p.FreeNow(c.P);
@@ -253,9 +331,13 @@ namespace Everywhere.Service.Interop
             string value;
             long time, status;
             IntPtr param;
+            RtConnection c;
             lock (HostRuntime.Sync)
             {
-                if (HostRuntime.Owner(connection, out RtConnection c) == null) return;
+                if (HostRuntime.Owner(connection, out c) == null)
+                {
+                    return;
+                }
                 c.Variables.Add((IntPtr)variable);
                 value = Module1.Str(variable->Value);
                 time = variable->Timestamp;
@@ -267,9 +349,13 @@ namespace Everywhere.Service.Interop
 
         public static void VerbindungRemoveVariable(CVerbindung* connection, CVariableRT* variable)
         {
+            RtConnection c;
             lock (HostRuntime.Sync)
             {
-                if (HostRuntime.Owner(connection, out RtConnection c) != null) c.Variables.Remove((IntPtr)variable);
+                if (HostRuntime.Owner(connection, out c) != null)
+                {
+                    c.Variables.Remove((IntPtr)variable);
+                }
             }
         }
         #endregion Values and connections
