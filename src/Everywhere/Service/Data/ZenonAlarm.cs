@@ -14,8 +14,8 @@ namespace Everywhere.Service.Data
     {
         #region Attributes
         /// <summary>
-        /// Every field here is private with no setter, so values are only ever filled in from
-        /// outside this class's shown members, never by clients.
+        /// Every field here is private with no setter, so values are only ever filled in by the
+        /// constructor from the runtime's alarm, never by clients.
         /// </summary>
         private int                 id;
         private int                 cookie;
@@ -113,7 +113,8 @@ namespace Everywhere.Service.Data
         public Boolean Acknowledged { get { return (timeAcknowledged != 0); } }
 
         /// <summary>
-        /// Read-only flag; nothing in this class sets it, so clients can only observe it.
+        /// Read-only flag; only the constructor sets it from the runtime's alarm, so clients can only
+        /// observe it.
         /// </summary>
         public Boolean Deleted { get { return deleted; }}
 

@@ -186,9 +186,12 @@ namespace Everywhere.Service.Data
 
         public void ClearChanges()
         {
-            addedOnlineVariable = removedOnlineVariable = writtenOnlineVariable = null;
+            addedOnlineVariable = null;
+            removedOnlineVariable = null;
+            writtenOnlineVariable = null;
             updatedAlarm = null;
-            comment = writtenValue = null;
+            comment = null;
+            writtenValue = null;
             acknowledge = false;
         }
         #endregion

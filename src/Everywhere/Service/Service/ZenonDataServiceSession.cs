@@ -7,8 +7,9 @@ namespace Everywhere.Service.Service
     using Everywhere.Service.Interop;
 
     /// <summary>
-    /// One signed-in client: the session id is the Basic user name "user@device". The session
-    /// lives until it is invalidated or idle past TimeoutSeconds.
+    /// One signed-in client: the session id is the Basic user name "user@device". Once it is
+    /// invalidated or idle past TimeoutSeconds it is expired, and the host's next
+    /// RemoveExpiredSessions removes it.
     /// </summary>
     internal class ZenonDataServiceSession : IDisposable
     {

@@ -43,10 +43,21 @@ namespace Everywhere.Service.Data.Provider
                     ExpressionType type = expression.NodeType;
                     if (!ExpressionTreeHelpers.IsMember(expression.Left, typeof(ZenonArchiveValue), "Timestamp"))
                     {
-                        type = type == ExpressionType.LessThan ? ExpressionType.GreaterThan
-                            : type == ExpressionType.LessThanOrEqual ? ExpressionType.GreaterThanOrEqual
-                            : type == ExpressionType.GreaterThan ? ExpressionType.LessThan
-                            : type == ExpressionType.GreaterThanOrEqual ? ExpressionType.LessThanOrEqual : type;
+                        switch (type)
+                        {
+                            case ExpressionType.LessThan:
+                                type = ExpressionType.GreaterThan;
+                                break;
+                            case ExpressionType.LessThanOrEqual:
+                                type = ExpressionType.GreaterThanOrEqual;
+                                break;
+                            case ExpressionType.GreaterThan:
+                                type = ExpressionType.LessThan;
+                                break;
+                            case ExpressionType.GreaterThanOrEqual:
+                                type = ExpressionType.LessThanOrEqual;
+                                break;
+                        }
                     }
 
                     if (type == ExpressionType.Equal || type == ExpressionType.GreaterThanOrEqual || type == ExpressionType.GreaterThan)
