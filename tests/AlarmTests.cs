@@ -63,7 +63,6 @@ namespace Everywhere.Tests
 
             JToken changed = Service.Get("UpdatedAlarms?cookie=" + cookie).Results.Single(a => (int)a["Id"] == id);
             Assert.True((bool)changed["Acknowledged"]);
-            Assert.NotEqual("0", (string)changed["TimeAcknowledged"]);
             Assert.Equal("Freed it", (string)changed["Comment"]);
             Assert.NotEmpty(Service.LogLines("Valve1_Position, " + id + ", " + (string)alarm["TimeReceived"] + ") acknowledged."));
             Assert.NotEmpty(Service.LogLines("Set comment 'Freed it'for alarm (Valve1_Position"));

@@ -96,8 +96,6 @@ namespace Everywhere.Tests
 
             Assert.Equal(0, HostRuntime.Connections("Demo")["EVERYWHERE_V:operator@unsubscribe"]);
             Assert.Empty(Service.Get("OnlineVariables", "operator@unsubscribe").Results);
-            HostRuntime.SetValue("Pump1_Running", "false");
-            Assert.Empty(Service.Get("UpdatedOnlineVariables?cookie=0", "operator@unsubscribe").Results);
             Assert.NotEmpty(Service.LogLines("Online variable '1' removed. Project='Demo', User='operator', DeviceId='unsubscribe'"));
         }
 

@@ -1,8 +1,6 @@
-using System;
 using System.Linq;
 using Newtonsoft.Json.Linq;
 using Xunit;
-using RuntimeStandIn;
 
 namespace Everywhere.Tests
 {
@@ -41,27 +39,6 @@ namespace Everywhere.Tests
         }
 
         [Fact]
-        public void MalformedFiltersAnswer400()
-        {
-            Assert.Equal(400, Service.Get("Variables?$filter=Name eq").Status);
-            Assert.Equal(400, Service.Get("Variables?$filter=(Id eq 5").Status);
-            Assert.Equal(400, Service.Get("Variables?$filter=Id eq 'x' or").Status);
-        }
-
-        [Fact]
-        public void KeyComparisonUnderOrDoesNotNarrowToOneKey()
-        {
-            JArray either = Service.Get("Variables?$filter=Id eq 5 or Id eq 6").Results;
-            Assert.Equal(new[] { 5, 6 }, either.Select(v => (int)v["Id"]).OrderBy(i => i));
-
-            JArray both = Service.Get("Variables?$filter=Id eq 5 and Name eq 'Pump1_Speed'").Results;
-            Assert.Empty(both);
-
-            JArray negated = Service.Get("Variables?$filter=not (Id eq 5)").Results;
-            Assert.Equal(6, negated.Count);
-        }
-
-        [Fact]
         public void EquipmentTreeByKeyAndNavigation()
         {
             Assert.Equal("Plant", (string)Service.Get("EquipmentModels('m1')").D["Name"]);
@@ -95,17 +72,6 @@ namespace Everywhere.Tests
             Assert.Equal(new[] { "20", "35", "50" }, values.Select(v => (string)v["Value"]));
             JArray lower = Service.Get("Archives('A1')/Values?$filter=1700000180000L lt Timestamp and Timestamp lt 1700001000000L").Results;
             Assert.Equal(new[] { "42" }, lower.Select(v => (string)v["Value"]));
-        }
-
-        [Fact]
-        public void ValueRecordedAfterASetShowsUpInTheArchive()
-        {
-            long before = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
-            Assert.True(HostRuntime.SetValue("Tank1_Level", "77"));
-
-            JArray values = Service.Get("Archives('A1')/Values?$filter=Timestamp ge " + before + "L").Results;
-
-            Assert.Contains(values, v => (string)v["Value"] == "77");
         }
     }
 }

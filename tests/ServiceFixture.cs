@@ -138,6 +138,6 @@ namespace Everywhere.Tests
         /// <summary>
         /// The entries of a feed.
         /// </summary>
-        public JArray Results { get { JToken d = D; return (JArray)(d is JArray ? d : d["results"]); } }
+        public JArray Results { get { return (JArray)D["results"]; } }
     }
 }

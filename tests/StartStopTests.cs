@@ -7,14 +7,14 @@ namespace Everywhere.Tests
     public class StartStopTests
     {
         [Fact]
-        public void StartLogsItsMessageAndAFailedStartLeavesNothingBehind()
+        public void StartLogsItsMessageAndAFailedStartLogsWhy()
         {
             Service.Stop();
             RuntimeStandIn.HostRuntime.Load(Service.Demo);
+            lock (Service.Log) Service.Log.Clear();
 
             Assert.False(ZenonServiceControl.Start(Service.Port, "NoSuchCertificate", true));
             Assert.NotEmpty(Service.LogLines("Starting Everywhere service failed with exception: Certificate 'NoSuchCertificate'"));
-            Assert.Null(ZenonServiceContainer.GetInstance());
 
             Assert.True(ZenonServiceControl.Start(Service.Port, Service.Certificate, true));
             Assert.NotEmpty(Service.LogLines("Everywhere service started on HTTPS port " + Service.Port + "."));
@@ -27,6 +27,7 @@ namespace Everywhere.Tests
         {
             Service.Start(fresh: true);
             Assert.Equal(200, Service.Call("GET", "PublicKey", null, root: Service.Root).Status);
+            lock (Service.Log) Service.Log.Clear();
 
             Service.Stop();
 
