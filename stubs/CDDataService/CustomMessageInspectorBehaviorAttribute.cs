@@ -16,12 +16,8 @@ namespace CDDataService
 
         public CustomMessageInspectorBehaviorAttribute(Type inspectorType)
         {
-            if (!typeof(IDispatchMessageInspector).IsAssignableFrom(inspectorType))
-                throw new ArgumentException("not an IDispatchMessageInspector", "inspectorType");
             this.inspectorType = inspectorType;
         }
-
-        public Type InspectorType { get { return inspectorType; } }
 
         public void AddBindingParameters(ServiceDescription serviceDescription, ServiceHostBase serviceHostBase,
             Collection<ServiceEndpoint> endpoints, BindingParameterCollection bindingParameters) { }

@@ -50,8 +50,6 @@ namespace CDDataService
                 {
                     var match = (UriTemplateMatch)value2;
                     match.RequestUri = builder.Uri;
-                    match.QueryParameters.Remove("$format");
-                    match.QueryParameters.Remove("$callback");
                 }
                 return string.IsNullOrEmpty(callback) ? null : callback;
             }

@@ -21,8 +21,6 @@ namespace CDDataService
             set { }
         }
 
-        public WebMessageEncodingBindingElement Inner { get { return inner; } }
-
         public override MessageEncoderFactory CreateMessageEncoderFactory()
         {
             return new RawMessageEncoderFactory(inner.CreateMessageEncoderFactory().Encoder);
@@ -97,10 +95,7 @@ namespace CDDataService
             Buffer.BlockCopy(buffer.Array, buffer.Offset, bytes, 0, buffer.Count);
             if (bufferManager != null)
                 bufferManager.ReturnBuffer(buffer.Array);
-            Message message = RawMessage.Create(bytes);
-            if (contentType != null)
-                message.Properties["ContentType"] = contentType;
-            return message;
+            return RawMessage.Create(bytes);
         }
 
         public override Message ReadMessage(Stream stream, int maxSizeOfHeaders, string contentType)
@@ -150,22 +145,18 @@ namespace CDDataService
             return message;
         }
 
-        /// <summary>A reply with the given status, content type (may be null) and body.</summary>
-        public static Message Create(HttpStatusCode status, string contentType, byte[] body)
+        /// <summary>A reply with the given status, content type (may be null) and body (as UTF-8).</summary>
+        public static Message Create(HttpStatusCode status, string contentType, string body)
         {
-            Message message = Message.CreateMessage(MessageVersion.None, null, new BinaryBodyWriter(body ?? new byte[0]));
+            byte[] bytes = body == null ? new byte[0] : Encoding.UTF8.GetBytes(body);
+            Message message = Message.CreateMessage(MessageVersion.None, null, new BinaryBodyWriter(bytes));
             var http = new HttpResponseMessageProperty { StatusCode = status };
             if (contentType != null)
                 http.Headers[HttpResponseHeader.ContentType] = contentType;
-            if (body == null || body.Length == 0)
+            if (bytes.Length == 0)
                 http.SuppressEntityBody = true;
             message.Properties[HttpResponseMessageProperty.Name] = http;
             return message;
-        }
-
-        public static Message Create(HttpStatusCode status, string contentType, string body)
-        {
-            return Create(status, contentType, body == null ? null : Encoding.UTF8.GetBytes(body));
         }
 
         /// <summary>The body's bytes (decoded for a Binary body; other bodies as their XML text).</summary>
@@ -179,18 +170,6 @@ namespace CDDataService
                 if (reader.LocalName == "Binary")
                     return Convert.FromBase64String(reader.ReadElementContentAsString());
                 return Encoding.UTF8.GetBytes(reader.ReadOuterXml());
-            }
-        }
-
-        /// <summary>The decoded bytes of a Binary body, or null for another body.</summary>
-        public static byte[] GetBinaryBody(Message message)
-        {
-            if (message.IsEmpty)
-                return null;
-            using (XmlDictionaryReader reader = message.GetReaderAtBodyContents())
-            {
-                reader.MoveToContent();
-                return reader.LocalName == "Binary" ? Convert.FromBase64String(reader.ReadElementContentAsString()) : null;
             }
         }
     }

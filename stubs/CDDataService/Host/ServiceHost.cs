@@ -96,11 +96,6 @@ namespace CDDataService.Host
                 Abort();
             }
         }
-
-        void IDisposable.Dispose()
-        {
-            Dispose();
-        }
     }
 
     /// <summary>
@@ -124,7 +119,7 @@ namespace CDDataService.Host
         {
             public void DeserializeRequest(Message message, object[] parameters)
             {
-                parameters[0] = new System.IO.MemoryStream(RawMessage.GetBinaryBody(message) ?? new byte[0], false);
+                parameters[0] = new System.IO.MemoryStream(RawMessage.GetBody(message), false);
             }
 
             public Message SerializeReply(MessageVersion messageVersion, object[] parameters, object result)
@@ -258,7 +253,6 @@ namespace CDDataService.Host
                 RequestUri = to,
                 BaseUri = new Uri(to.GetLeftPart(UriPartial.Authority) + basePath),
             };
-            match.QueryParameters.Add(System.Web.HttpUtility.ParseQueryString(to.Query));
             request.Properties["UriTemplateMatchResults"] = match;
         }
 
