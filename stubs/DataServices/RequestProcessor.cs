@@ -175,6 +175,8 @@ namespace System.Data.Services
             {
                 if (!single)
                     throw new DataServiceException(400, "Navigation needs a single entity before '" + segments[i] + "'.");
+                if (!((IEnumerable)q).Cast<object>().Any())
+                    throw NotFound(segments[i - 1]);
                 SplitSegment(segments[i], out name, out key);
                 PropertyInfo nav = type.Navigations.FirstOrDefault(p => p.Name == name);
                 if (nav == null)
