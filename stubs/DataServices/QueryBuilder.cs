@@ -50,9 +50,7 @@ namespace System.Data.Services
 
         public static bool IsPrimitive(Type type)
         {
-            type = Nullable.GetUnderlyingType(type) ?? type;
-            return type.IsPrimitive || type.IsEnum || type == typeof(string) || type == typeof(decimal)
-                || type == typeof(DateTime) || type == typeof(Guid) || type == typeof(byte[]);
+            return type.IsPrimitive || type == typeof(string);
         }
 
         /// <summary>X for IEnumerable&lt;X&gt;, List&lt;X&gt; and the like with X an entity type, else null.</summary>
@@ -74,27 +72,15 @@ namespace System.Data.Services
         }
     }
 
-    /// <summary>OData V2 literals: 5, 5L, 1.5, 1.5d, 1.5m, 'text', true, null, datetime'..', guid'..'.</summary>
+    /// <summary>OData V2 literals: 5, 5L, 1.5, 1.5d, 'text', true, null.</summary>
     internal static class Literal
     {
         public static string Format(object value)
         {
-            if (value == null)
-                return "null";
             if (value is string)
                 return "'" + Uri.EscapeDataString(((string)value).Replace("'", "''")) + "'";
-            if (value is bool)
-                return (bool)value ? "true" : "false";
             if (value is long)
                 return ((long)value).ToString(CultureInfo.InvariantCulture) + "L";
-            if (value is double || value is float)
-                return Convert.ToDouble(value).ToString("R", CultureInfo.InvariantCulture) + "d";
-            if (value is decimal)
-                return ((decimal)value).ToString(CultureInfo.InvariantCulture) + "M";
-            if (value is DateTime)
-                return "datetime'" + ((DateTime)value).ToString("yyyy-MM-ddTHH:mm:ss.fffffff", CultureInfo.InvariantCulture) + "'";
-            if (value is Guid)
-                return "guid'" + value + "'";
             return Convert.ToString(value, CultureInfo.InvariantCulture);
         }
 
@@ -112,19 +98,8 @@ namespace System.Data.Services
                 return value;
             try
             {
-                if (target.IsEnum)
-                    return Enum.ToObject(target, Convert.ToInt64(value, CultureInfo.InvariantCulture));
-                if (target == typeof(Guid))
-                    return new Guid(value.ToString());
                 if (target == typeof(string))
                     return Convert.ToString(value, CultureInfo.InvariantCulture);
-                if (target == typeof(DateTime) && value is string)
-                {
-                    string s = (string)value;
-                    if (s.StartsWith("/Date(") && s.EndsWith(")/"))
-                        return new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc).AddMilliseconds(long.Parse(s.Substring(6, s.Length - 8), CultureInfo.InvariantCulture));
-                    return DateTime.Parse(s, CultureInfo.InvariantCulture, DateTimeStyles.RoundtripKind);
-                }
                 if (target == typeof(bool) && value is string)
                     return bool.Parse((string)value);
                 if (value is double && target != typeof(double) && target != typeof(float) && target != typeof(decimal)
@@ -189,22 +164,6 @@ namespace System.Data.Services
                 while (pos < text.Length && (char.IsLetterOrDigit(text[pos]) || text[pos] == '_' || text[pos] == '/' || text[pos] == '.' || text[pos] == '$'))
                     pos++;
                 string word = text.Substring(start, pos - start);
-                if (pos < text.Length && text[pos] == '\'')
-                {
-                    isLiteral = true;
-                    string quoted = ReadQuoted();
-                    try
-                    {
-                        if (word == "datetime")
-                            return DateTime.Parse(quoted, CultureInfo.InvariantCulture, DateTimeStyles.RoundtripKind);
-                        if (word == "guid")
-                            return new Guid(quoted);
-                    }
-                    catch (FormatException)
-                    {
-                    }
-                    throw Syntax(text);
-                }
                 if (word == "true" || word == "false")
                 {
                     isLiteral = true;
@@ -250,16 +209,10 @@ namespace System.Data.Services
             int i;
             long l;
             double d;
-            decimal m;
-            float f;
             if (suffix == 'L' && long.TryParse(body, NumberStyles.AllowLeadingSign, inv, out l))
                 return l;
             if (suffix == 'D' && double.TryParse(body, NumberStyles.Float, inv, out d))
                 return d;
-            if (suffix == 'M' && decimal.TryParse(body, NumberStyles.Float, inv, out m))
-                return m;
-            if (suffix == 'F' && float.TryParse(body, NumberStyles.Float, inv, out f))
-                return f;
             if (body == s)
             {
                 if (int.TryParse(s, NumberStyles.AllowLeadingSign, inv, out i))
@@ -286,11 +239,7 @@ namespace System.Data.Services
     /// <summary>Builds key, filter and ordering expressions over an entity parameter.</summary>
     internal class QueryBuilder
     {
-        private static readonly Type[] numericRank =
-        {
-            typeof(byte), typeof(sbyte), typeof(short), typeof(ushort), typeof(int), typeof(uint),
-            typeof(long), typeof(ulong), typeof(decimal), typeof(float), typeof(double),
-        };
+        private static readonly Type[] numericRank = { typeof(int), typeof(long), typeof(double) };
 
         private readonly Lexer lexer;
         private readonly string source;
@@ -565,8 +514,6 @@ namespace System.Data.Services
                 otherRef = Expression.Convert(other, otherType == otherBase ? valueType : Lift(valueType));
                 return Expression.Constant(constant.Value, otherRef.Type);
             }
-            if (otherBase.IsEnum && vr >= 0)
-                return Expression.Constant(Enum.ToObject(otherBase, constant.Value), otherType);
             throw new DataServiceException(400, "Operand types do not match in '" + source + "'.");
         }
 
