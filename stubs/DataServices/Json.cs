@@ -52,27 +52,18 @@ namespace System.Data.Services
             return this;
         }
 
-        /// <summary>A primitive value as V2 writes it: Int64 and Decimal as strings.</summary>
+        /// <summary>A primitive value as V2 writes it: Int64 as a string.</summary>
         public JsonWriter Value(object value)
         {
             if (value == null)
                 return Raw("null");
-            if (value is Enum)
-                value = Convert.ChangeType(value, Enum.GetUnderlyingType(value.GetType()));
             switch (Type.GetTypeCode(value.GetType()))
             {
                 case TypeCode.Boolean:
                     return Raw((bool)value ? "true" : "false");
-                case TypeCode.Byte:
-                case TypeCode.SByte:
-                case TypeCode.Int16:
-                case TypeCode.UInt16:
                 case TypeCode.Int32:
                     return Raw(Convert.ToString(value, CultureInfo.InvariantCulture));
-                case TypeCode.UInt32:
                 case TypeCode.Int64:
-                case TypeCode.UInt64:
-                case TypeCode.Decimal:
                     return String(Convert.ToString(value, CultureInfo.InvariantCulture));
                 case TypeCode.Single:
                 case TypeCode.Double:
@@ -82,23 +73,14 @@ namespace System.Data.Services
                     if (double.IsInfinity(d))
                         return String(d > 0 ? "INF" : "-INF");
                     return Raw(d.ToString("R", CultureInfo.InvariantCulture));
-                case TypeCode.DateTime:
-                    var time = (DateTime)value;
-                    if (time.Kind == DateTimeKind.Local)
-                        time = time.ToUniversalTime();
-                    long ms = (long)(time - new DateTime(1970, 1, 1)).TotalMilliseconds;
-                    return Raw("\"\\/Date(" + ms.ToString(CultureInfo.InvariantCulture) + ")\\/\"");
                 case TypeCode.String:
                     return String((string)value);
             }
-            var bytes = value as byte[];
-            if (bytes != null)
-                return String(Convert.ToBase64String(bytes));
             return String(Convert.ToString(value, CultureInfo.InvariantCulture));
         }
     }
 
-    /// <summary>Reads JSON into dictionaries (in order), lists, strings, longs, doubles, bools, nulls.</summary>
+    /// <summary>Reads JSON into dictionaries (in order), strings, longs, doubles, bools, nulls.</summary>
     internal class JsonReader
     {
         private readonly string text;
@@ -166,27 +148,6 @@ namespace System.Data.Services
                     }
                     Expect('}');
                     return obj;
-                }
-            }
-            if (c == '[')
-            {
-                pos++;
-                var list = new List<object>();
-                if (Peek() == ']')
-                {
-                    pos++;
-                    return list;
-                }
-                while (true)
-                {
-                    list.Add(ReadValue());
-                    if (Peek() == ',')
-                    {
-                        pos++;
-                        continue;
-                    }
-                    Expect(']');
-                    return list;
                 }
             }
             if (c == '"')
