@@ -51,18 +51,10 @@ namespace System.Data.Services
                 if (method == "POST" && !string.IsNullOrEmpty(overrideMethod))
                     method = overrideMethod.Trim().ToUpperInvariant();
 
-                // The request URI and service root: UriTemplateMatchResults when the host set them.
-                Uri requestUri = context.IncomingMessageHeaders.To;
-                Uri root = null;
-                object value;
-                if (context.IncomingMessageProperties.TryGetValue("UriTemplateMatchResults", out value) && value is UriTemplateMatch)
-                {
-                    requestUri = ((UriTemplateMatch)value).RequestUri ?? requestUri;
-                    root = ((UriTemplateMatch)value).BaseUri;
-                }
-                if (root == null)
-                    root = new Uri(requestUri.GetLeftPart(UriPartial.Authority) + context.Host.BaseAddresses[0].AbsolutePath);
-                baseUri = root.GetLeftPart(UriPartial.Path).TrimEnd('/') + "/";
+                // The request URI and service root: the UriTemplateMatchResults the host sets.
+                var match = (UriTemplateMatch)context.IncomingMessageProperties["UriTemplateMatchResults"];
+                Uri requestUri = match.RequestUri;
+                baseUri = match.BaseUri.GetLeftPart(UriPartial.Path).TrimEnd('/') + "/";
                 string path = requestUri.AbsolutePath;
                 string rootPath = new Uri(baseUri).AbsolutePath;
                 if (path.TrimEnd('/').Length < rootPath.TrimEnd('/').Length || !path.StartsWith(rootPath.TrimEnd('/'), StringComparison.OrdinalIgnoreCase))
@@ -147,7 +139,7 @@ namespace System.Data.Services
             PropertyInfo setProperty = Sets().FirstOrDefault(s => s.Name == name);
             if (setProperty == null)
             {
-                MethodInfo operation = service.GetType().GetMethod(name, BindingFlags.Public | BindingFlags.Instance | BindingFlags.Static);
+                MethodInfo operation = service.GetType().GetMethod(name, BindingFlags.Public | BindingFlags.Instance);
                 if (operation == null || key != null || segments.Count > 1
                     || (operation.GetCustomAttributes(typeof(WebGetAttribute), true).Length == 0 && operation.GetCustomAttributes(typeof(WebInvokeAttribute), true).Length == 0))
                     throw NotFound(segments[0]);
@@ -252,7 +244,6 @@ namespace System.Data.Services
                     });
                 case "PUT":
                 case "MERGE":
-                case "PATCH":
                 case "DELETE":
                     if (!single || segments.Count > 1)
                         throw new DataServiceException(405, method + " is only supported on a single entity of a set.");
@@ -349,37 +340,27 @@ namespace System.Data.Services
             foreach (ParameterInfo parameter in operation.GetParameters())
             {
                 string text = query[parameter.Name];
-                Type type = parameter.ParameterType;
                 if (text == null)
+                    throw new DataServiceException(400, "Missing parameter '" + parameter.Name + "'.");
+                object value;
+                bool isLiteral;
+                try
                 {
-                    if (type.IsValueType && Nullable.GetUnderlyingType(type) == null)
-                        throw new DataServiceException(400, "Missing parameter '" + parameter.Name + "'.");
-                    arguments.Add(null);
-                    continue;
+                    value = new Lexer(text).Next(out isLiteral);
                 }
-                object value = text;
-                Type baseType = Nullable.GetUnderlyingType(type) ?? type;
-                if (baseType != typeof(string) || (text.Length > 1 && text.StartsWith("'") && text.EndsWith("'")))
+                catch (DataServiceException)
                 {
-                    bool isLiteral;
-                    try
-                    {
-                        value = new Lexer(text).Next(out isLiteral);
-                    }
-                    catch (DataServiceException)
-                    {
-                        throw new DataServiceException(400, "Bad value for parameter '" + parameter.Name + "'.");
-                    }
-                    if (!isLiteral)
-                        throw new DataServiceException(400, "Bad value for parameter '" + parameter.Name + "'.");
+                    throw new DataServiceException(400, "Bad value for parameter '" + parameter.Name + "'.");
                 }
-                arguments.Add(Literal.ConvertTo(value is DBNull ? null : value, type));
+                if (!isLiteral)
+                    throw new DataServiceException(400, "Bad value for parameter '" + parameter.Name + "'.");
+                arguments.Add(Literal.ConvertTo(value, parameter.ParameterType));
             }
 
             object result;
             try
             {
-                result = operation.Invoke(operation.IsStatic ? null : service, arguments.ToArray());
+                result = operation.Invoke(service, arguments.ToArray());
             }
             catch (TargetInvocationException e)
             {
@@ -388,32 +369,8 @@ namespace System.Data.Services
             if (operation.ReturnType == typeof(void) || result == null)
                 return Reply(HttpStatusCode.NoContent, null);
             Type elementType = EntityType.CollectionElement(operation.ReturnType);
-            if (elementType != null)
-            {
-                IQueryable q = result as IQueryable ?? Queryable.AsQueryable((IEnumerable)result);
-                PropertyInfo ownSet = Sets().FirstOrDefault(s => s.PropertyType.GetGenericArguments()[0] == elementType);
-                return Feed(ApplyOptions(q), ownSet != null ? ownSet.Name : operation.Name);
-            }
-            var w = new JsonWriter().Raw("{\"d\":");
-            if (EntityType.IsEntity(result.GetType()))
-            {
-                PropertyInfo ownSet = Sets().FirstOrDefault(s => s.PropertyType.GetGenericArguments()[0] == result.GetType());
-                WriteEntry(w, result, ownSet != null ? ownSet.Name : operation.Name);
-            }
-            else if (result is IEnumerable && !(result is string))
-            {
-                w.Raw("[");
-                bool first = true;
-                foreach (object item in (IEnumerable)result)
-                {
-                    (first ? w : w.Raw(",")).Value(item);
-                    first = false;
-                }
-                w.Raw("]");
-            }
-            else
-                w.Raw("{").Name(operation.Name).Value(result).Raw("}");
-            return Reply(HttpStatusCode.OK, w.Raw("}").ToString());
+            PropertyInfo ownSet = Sets().FirstOrDefault(s => s.PropertyType.GetGenericArguments()[0] == elementType);
+            return Feed(ApplyOptions((IQueryable)result), ownSet != null ? ownSet.Name : operation.Name);
         }
 
         private Message Update(string body, EntityType type, Func<IUpdatable, Message> action)
