@@ -48,21 +48,13 @@ namespace System.Data.Services
             }
             finally
             {
-                var disposable = currentDataSource as IDisposable;
                 currentDataSource = default(T);
-                if (disposable != null)
-                    disposable.Dispose();
             }
         }
     }
 
     public class DataServiceBehavior
     {
-        public DataServiceBehavior()
-        {
-            MaxProtocolVersion = DataServiceProtocolVersion.V2;
-        }
-
         public DataServiceProtocolVersion MaxProtocolVersion { get; set; }
     }
 
@@ -151,25 +143,15 @@ namespace System.Data.Services
     public enum ServiceOperationRights
     {
         None = 0,
-        ReadSingle = 1,
-        ReadMultiple = 2,
         AllRead = 3,
-        All = 3,
-        OverrideEntitySetRights = 4,
     }
 
     /// <summary>An error with the HTTP status code the client gets (500 when none is given).</summary>
-    [Serializable]
     public class DataServiceException : InvalidOperationException
     {
         public DataServiceException(string message) : this(500, message) { }
 
         public DataServiceException(int statusCode, string message) : base(message)
-        {
-            StatusCode = statusCode;
-        }
-
-        public DataServiceException(int statusCode, string message, Exception innerException) : base(message, innerException)
         {
             StatusCode = statusCode;
         }
