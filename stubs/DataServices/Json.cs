@@ -65,7 +65,6 @@ namespace System.Data.Services
                     return Raw(Convert.ToString(value, CultureInfo.InvariantCulture));
                 case TypeCode.Int64:
                     return String(Convert.ToString(value, CultureInfo.InvariantCulture));
-                case TypeCode.Single:
                 case TypeCode.Double:
                     double d = Convert.ToDouble(value, CultureInfo.InvariantCulture);
                     if (double.IsNaN(d))

@@ -102,7 +102,7 @@ namespace System.Data.Services
                     return Convert.ToString(value, CultureInfo.InvariantCulture);
                 if (target == typeof(bool) && value is string)
                     return bool.Parse((string)value);
-                if (value is double && target != typeof(double) && target != typeof(float) && target != typeof(decimal)
+                if (value is double && target != typeof(double)
                     && Math.Floor((double)value) != (double)value)
                     throw new FormatException();
                 return Convert.ChangeType(value, target, CultureInfo.InvariantCulture);
