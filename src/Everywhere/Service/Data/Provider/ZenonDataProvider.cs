@@ -30,11 +30,11 @@ namespace Everywhere.Service.Data.Provider
 		{
 		    if(expression.NodeType == ExpressionType.Equal)
 			{
-				// A later non-matching equality resets keyExpressionFound to false even if an
-				// earlier one matched.
-				keyExpressionFound = ExpressionTreeHelpers.GetValueFromBinaryExpression<string>(expression, typeof(ZenonEquipmentModel), keyName, ref keyValue);
-				
-				return keyExpressionFound;
+				if(ExpressionTreeHelpers.GetValueFromBinaryExpression<string>(expression, typeof(ZenonEquipmentModel), keyName, ref keyValue))
+				{
+					keyExpressionFound = true;
+					return true;
+				}
             }
 			
 			return false;
@@ -103,9 +103,11 @@ namespace Everywhere.Service.Data.Provider
 		{
 		    if(expression.NodeType == ExpressionType.Equal)
 			{
-				keyExpressionFound = ExpressionTreeHelpers.GetValueFromBinaryExpression<string>(expression, typeof(ZenonEquipmentGroup), keyName, ref keyValue);
-				
-				return keyExpressionFound;
+				if(ExpressionTreeHelpers.GetValueFromBinaryExpression<string>(expression, typeof(ZenonEquipmentGroup), keyName, ref keyValue))
+				{
+					keyExpressionFound = true;
+					return true;
+				}
             }
 			
 			return false;
@@ -165,9 +167,11 @@ namespace Everywhere.Service.Data.Provider
 		{
 		    if(expression.NodeType == ExpressionType.Equal)
 			{
-				keyExpressionFound = ExpressionTreeHelpers.GetValueFromBinaryExpression<string>(expression, typeof(ZenonArchive), keyName, ref keyValue);
-				
-				return keyExpressionFound;
+				if(ExpressionTreeHelpers.GetValueFromBinaryExpression<string>(expression, typeof(ZenonArchive), keyName, ref keyValue))
+				{
+					keyExpressionFound = true;
+					return true;
+				}
             }
 			
 			return false;
@@ -228,9 +232,11 @@ namespace Everywhere.Service.Data.Provider
 		{
 		    if(expression.NodeType == ExpressionType.Equal)
 			{
-				keyExpressionFound = ExpressionTreeHelpers.GetValueFromBinaryExpression<int>(expression, typeof(ZenonVariable), keyName, ref keyValue);
-				
-				return keyExpressionFound;
+				if(ExpressionTreeHelpers.GetValueFromBinaryExpression<int>(expression, typeof(ZenonVariable), keyName, ref keyValue))
+				{
+					keyExpressionFound = true;
+					return true;
+				}
             }
 			
 			return false;
@@ -290,9 +296,11 @@ namespace Everywhere.Service.Data.Provider
 		{
 		    if(expression.NodeType == ExpressionType.Equal)
 			{
-				keyExpressionFound = ExpressionTreeHelpers.GetValueFromBinaryExpression<int>(expression, typeof(ZenonAlarmGroup), keyName, ref keyValue);
-				
-				return keyExpressionFound;
+				if(ExpressionTreeHelpers.GetValueFromBinaryExpression<int>(expression, typeof(ZenonAlarmGroup), keyName, ref keyValue))
+				{
+					keyExpressionFound = true;
+					return true;
+				}
             }
 			
 			return false;
@@ -352,9 +360,11 @@ namespace Everywhere.Service.Data.Provider
 		{
 		    if(expression.NodeType == ExpressionType.Equal)
 			{
-				keyExpressionFound = ExpressionTreeHelpers.GetValueFromBinaryExpression<int>(expression, typeof(ZenonAlarmClass), keyName, ref keyValue);
-				
-				return keyExpressionFound;
+				if(ExpressionTreeHelpers.GetValueFromBinaryExpression<int>(expression, typeof(ZenonAlarmClass), keyName, ref keyValue))
+				{
+					keyExpressionFound = true;
+					return true;
+				}
             }
 			
 			return false;

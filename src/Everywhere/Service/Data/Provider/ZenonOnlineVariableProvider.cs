@@ -31,10 +31,12 @@ namespace Everywhere.Service.Data.Provider
         {
             if (expression.NodeType == ExpressionType.Equal)
             {
-                keyExpressionFound = ExpressionTreeHelpers.GetValueFromBinaryExpression<int>(
-                     expression, typeof(ZenonOnlineVariable), "Id", ref variableId);
-
-                return keyExpressionFound;
+                if (ExpressionTreeHelpers.GetValueFromBinaryExpression<int>(
+                     expression, typeof(ZenonOnlineVariable), "Id", ref variableId))
+                {
+                    keyExpressionFound = true;
+                    return true;
+                }
             }
 
             return false;
