@@ -6,6 +6,7 @@ namespace Everywhere.Service
     using Everywhere.Service.Service;
     using System;
     using System.Collections.Generic;
+    using System.Data.Services;
     using System.Diagnostics;
     using System.Diagnostics.CodeAnalysis;
     using System.IdentityModel.Selectors;
@@ -304,9 +305,13 @@ namespace Everywhere.Service
             // The host's validator is cast back to this service's type to reach the project
             // container behind this host.
             ZenonCredentialValidator credentialValidator = (ZenonCredentialValidator)host.Credentials.UserNameAuthentication.CustomUserNamePasswordValidator;
-            // An unknown session id gives null from GetSession, so this line then throws
-            // NullReferenceException.
-            ZenonDataModelSessionSpecific model = credentialValidator.ProjectServiceContainer.GetSession(sessionId).model;
+            // A session removed since the request's sign-in is refused as an expired one.
+            ZenonDataServiceSession session = credentialValidator.ProjectServiceContainer.GetSession(sessionId);
+            if (session == null)
+            {
+                throw new DataServiceException(401, "Session has expired.");
+            }
+            ZenonDataModelSessionSpecific model = session.model;
             return model;
         }
         #endregion PublicMethods
