@@ -830,7 +830,7 @@ namespace ATL
 	}
 }
 
-namespace b
+namespace CrtImplementationDetails
 {
 	[StructLayout(LayoutKind.Sequential, Size=8)]
 	[NativeCppClass]
