@@ -16,13 +16,13 @@ internal unsafe partial struct NativeHandle
     [SpecialName]
     public static void Copy(NativeHandle* target, NativeHandle* source)
     {
-        Module1.vy(target, source);
+        Module1.CopyHandle(target, source);
     }
 
     [SpecialName]
     public static void Release(NativeHandle* target)
     {
-        Module1.vx(target);
+        Module1.ReleaseHandle(target);
     }
 
 }

@@ -19,7 +19,7 @@ internal static unsafe class Module1
     internal static char* Empty { get { return empty; } }
 
     /// <summary>Copies source into target: refcount+1, and releases target's old string.</summary>
-    public static void vy(NativeHandle* target, NativeHandle* source)
+    public static void CopyHandle(NativeHandle* target, NativeHandle* source)
     {
         long s = *(long*)source;
         if (s != 0) Interlocked.Increment(ref *(int*)s);
@@ -29,7 +29,7 @@ internal static unsafe class Module1
     }
 
     /// <summary>Releases target: refcount-1, freed at 0.</summary>
-    public static void vx(NativeHandle* target)
+    public static void ReleaseHandle(NativeHandle* target)
     {
         long old = *(long*)target;
         *(long*)target = 0;
@@ -74,7 +74,7 @@ internal static unsafe class Module1
     /// <summary>Releases the block's handles and frees it.</summary>
     internal static void FreeBlock(void* b, int[] handleOffsets)
     {
-        foreach (int o in handleOffsets) vx(H(b, o));
+        foreach (int o in handleOffsets) ReleaseHandle(H(b, o));
         Marshal.FreeHGlobal((IntPtr)b);
     }
 }
