@@ -311,8 +311,7 @@ namespace Everywhere.Service
             {
                 throw new DataServiceException(401, "Session has expired.");
             }
-            ZenonDataModelSessionSpecific model = session.model;
-            return model;
+            return session.model;
         }
         #endregion PublicMethods
     }

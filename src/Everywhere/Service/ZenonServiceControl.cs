@@ -11,8 +11,6 @@ namespace Everywhere.Service
 		[return: MarshalAs(UnmanagedType.U1)]
 		public static bool Start(ushort portHttps, string certificateName, [MarshalAs(UnmanagedType.U1)] bool enableWriteAccess)
 		{
-			Exception exception = null;
-
 			try
 			{
                 if(ZenonServiceContainer.GetInstance() == null)
@@ -24,11 +22,10 @@ namespace Everywhere.Service
 			}
 			catch(Exception e)
 			{
-				exception = e;
 				// Frees a partly created container so that a later Start sees null and tries
 				// again.
 				ZenonServiceContainer.FreeInstance();
-				ZenonInterop.LogMessage(LogLevel.Error, "Starting Everywhere service failed with exception: " + exception.Message);
+				ZenonInterop.LogMessage(LogLevel.Error, "Starting Everywhere service failed with exception: " + e.Message);
 				return false;
 			}
 
@@ -38,8 +35,6 @@ namespace Everywhere.Service
 		[return: MarshalAs(UnmanagedType.U1)]
 		public static bool Stop()
 		{
-			Exception exception = null;
-
 			try
 			{
 				// The success message is logged only if freeing did not throw.
@@ -47,8 +42,7 @@ namespace Everywhere.Service
 			}
 			catch(Exception e)
 			{
-				exception = e;
-				ZenonInterop.LogMessage(LogLevel.Error, "Stopping Everywhere service failed with exception: " + exception.Message);
+				ZenonInterop.LogMessage(LogLevel.Error, "Stopping Everywhere service failed with exception: " + e.Message);
 				return false;
 			}
 

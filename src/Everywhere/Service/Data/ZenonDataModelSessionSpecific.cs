@@ -150,8 +150,6 @@ namespace Everywhere.Service.Data
 
         internal List<ZenonOnlineVariable> UpdatedOnlineVariables(int cookie)
         {
-            ZenonOnlineVariable copy = null;
-
             List<ZenonOnlineVariable> callbackVariables = new List<ZenonOnlineVariable>();
 
             lock (this)
@@ -163,13 +161,11 @@ namespace Everywhere.Service.Data
                     // all values.
                     if ((o.cookie - cookie) > 0 || (cookie == 0))
                     {
-                        copy = new ZenonOnlineVariable(o);
+                        ZenonOnlineVariable copy = new ZenonOnlineVariable(o);
 
                         // Copies are stamped with the current counter so the client can use it as
                         // its next query cookie.
-                        int actualUpdateCookie = updateCookie;
-
-                        copy.cookie = actualUpdateCookie;
+                        copy.cookie = updateCookie;
 
                         callbackVariables.Add(copy);
                     }
@@ -267,17 +263,14 @@ namespace Everywhere.Service.Data
             // released.
             lock (this)
             {
-                int id = var.variable.Id;
-
-                removed = onlineVariables.Remove(id);
+                removed = onlineVariables.Remove(var.variable.Id);
             }
 
             // Native cleanup runs only if this call actually removed the entry, so a repeated
             // remove does nothing further.
             if (removed)
             {
-                ZenonVariable v = var.variable;
-                ZenonInterop.VerbindungRemoveVariable(m_pNativeVerbindung, v.NativeVariablePtr);
+                ZenonInterop.VerbindungRemoveVariable(m_pNativeVerbindung, var.variable.NativeVariablePtr);
 
                 IDisposable d = var as IDisposable;
                 if (d != null)
@@ -287,27 +280,17 @@ namespace Everywhere.Service.Data
 
                 if (ZenonInterop.IsLogLevelEnabled(LogLevel.Success))
                 {
-                    String sessionId = session.sessionId;
-
-                    String deviceId = session.deviceId;
-
-                    String userId = session.userId;
-
-                    ZenonDataModelStatic spModel = staticModel;
-
-                    ZenonVariable va = var.variable;
-
                     ZenonInterop.LogMessage(LogLevel.Success, 
                         "Online variable '"
-                        + va.Id
+                        + var.variable.Id
                         + "' removed. Project='"
-                        + spModel.ProjectName
+                        + staticModel.ProjectName
                         + "', User='"
-                        + userId
+                        + session.userId
                         + "', DeviceId='"
-                        + deviceId
+                        + session.deviceId
                         + "' ("
-                        + sessionId
+                        + session.sessionId
                         + ")");
                 }
             }
@@ -319,35 +302,25 @@ namespace Everywhere.Service.Data
             // write.
             session.Validate();
 
-            String userId = session.userId;
-
             // On failure the write is logged and then a DataServiceException is thrown to the
             // client.
-            if (!ZenonInterop.PokeValue(var.NativeVariablePtr, value, userId))
+            if (!ZenonInterop.PokeValue(var.NativeVariablePtr, value, session.userId))
             {
                 if (ZenonInterop.IsLogLevelEnabled(LogLevel.Failed))
                 {
-                    ZenonDataModelStatic spModel = staticModel;
-
-                    String deviceId = session.deviceId;
-
-                    String userIdZen = session.userId;
-
-                    String sessionId = session.sessionId;
-
                     ZenonInterop.LogMessage(LogLevel.Failed,
                         "Variable '"
                         + var.Name
                         + "' value '"
                         + value
                         + " 'could not be written. Project='"
-                        + spModel.ProjectName
+                        + staticModel.ProjectName
                         + "', User='"
-                        + userIdZen
+                        + session.userId
                         + "', DeviceId='"
-                        + deviceId
+                        + session.deviceId
                         + "' ("
-                        + sessionId
+                        + session.sessionId
                         + ")");
                 }
 
@@ -357,27 +330,19 @@ namespace Everywhere.Service.Data
             {
                 if (ZenonInterop.IsLogLevelEnabled(LogLevel.Success))
                 {
-                    ZenonDataModelStatic spModel = staticModel;
-
-                    String deviceId = session.deviceId;
-
-                    String userIdZen = session.userId;
-
-                    String sessionId = session.sessionId;
-
                     ZenonInterop.LogMessage(LogLevel.Success,
                         "Variable '"
                         + var.Name
                         + "' value '"
                         + value
                         + "' written. Project='"
-                        + spModel.ProjectName
+                        + staticModel.ProjectName
                         + "', User='"
-                        + userIdZen
+                        + session.userId
                         + "', DeviceId='"
-                        + deviceId
+                        + session.deviceId
                         + "' ("
-                        + sessionId
+                        + session.sessionId
                         + ")");
                 }
             }
@@ -387,8 +352,6 @@ namespace Everywhere.Service.Data
         {
             session.Validate();
 
-            String userId = session.userId;
-
             // TimeReceived is divided by 1000 to fit the native argument. For example,
             // 1500000000000 becomes 1500000000.
             if (!ZenonInterop.AlarmAcknowledge(staticModel.NativeProjectPtr,
@@ -396,7 +359,7 @@ namespace Everywhere.Service.Data
                                                (uint)(alarm.TimeReceived / 1000),
                                                acknowledge,
                                                comment,
-                                               userId,
+                                               session.userId,
                                                "Everywhere"))
             {
                 if (ZenonInterop.IsLogLevelEnabled(LogLevel.Failed))
@@ -405,65 +368,41 @@ namespace Everywhere.Service.Data
                     // failure is logged once for each part that was requested.
                     if (acknowledge)
                     {
-                        int alarmId = alarm.Id;
-
-                        long alarmTime = alarm.TimeReceived;
-
-                        String sessionId = session.sessionId;
-
-                        String deviceId = session.deviceId;
-
-                        String userIdZen = session.userId;
-
-                        ZenonDataModelStatic spModel = staticModel;
-
                         ZenonInterop.LogMessage(LogLevel.Failed,
                             "Acknowledging alarm failed ("
                             + alarm.Variable.Name
                             + ", "
-                            + alarmId
+                            + alarm.Id
                             + ", "
-                            + alarmTime
+                            + alarm.TimeReceived
                             + "). Project='"
-                            + spModel.ProjectName
+                            + staticModel.ProjectName
                             + "', User='"
-                            + userIdZen
+                            + session.userId
                             + "', DeviceId='"
-                            + deviceId
+                            + session.deviceId
                             + "' ("
-                            + sessionId
+                            + session.sessionId
                             + ")");
                     }
 
                     if (comment != null)
                     {
-                        int alarmId = alarm.Id;
-
-                        long alarmTime = alarm.TimeReceived;
-
-                        String sessionId = session.sessionId;
-
-                        String deviceId = session.deviceId;
-
-                        String userIdZen = session.userId;
-
-                        ZenonDataModelStatic spModel = staticModel;
-
                         ZenonInterop.LogMessage(LogLevel.Failed,
                             "Setting alarm comment failed ("
                             + alarm.Variable.Name
                             + ", "
-                            + alarmId
+                            + alarm.Id
                             + ", "
-                            + alarmTime
+                            + alarm.TimeReceived
                             + "). Project='"
-                            + spModel.ProjectName
+                            + staticModel.ProjectName
                             + "', User='"
-                            + userIdZen
+                            + session.userId
                             + "', DeviceId='"
-                            + deviceId
+                            + session.deviceId
                             + "' ("
-                            + sessionId
+                            + session.sessionId
                             + ")");
                     }
                 }
@@ -477,67 +416,43 @@ namespace Everywhere.Service.Data
                 {
                     if (acknowledge)
                     {
-                        int alarmId = alarm.Id;
-
-                        long alarmTime = alarm.TimeReceived;
-
-                        String sessionId = session.sessionId;
-
-                        String deviceId = session.deviceId;
-
-                        String userIdZen = session.userId;
-
-                        ZenonDataModelStatic spModel = staticModel;
-
                         ZenonInterop.LogMessage(LogLevel.Success,
                             "Alarm ("
                             + alarm.Variable.Name
                             + ", "
-                            + alarmId
+                            + alarm.Id
                             + ", "
-                            + alarmTime
+                            + alarm.TimeReceived
                             + ") acknowledged. Project='"
-                            + spModel.ProjectName
+                            + staticModel.ProjectName
                             + "', User='"
-                            + userIdZen
+                            + session.userId
                             + "', DeviceId='"
-                            + deviceId
+                            + session.deviceId
                             + "' ("
-                            + sessionId
+                            + session.sessionId
                             + ")");
                     }
 
                     if (comment != null)
                     {
-                        int alarmId = alarm.Id;
-
-                        long alarmTime = alarm.TimeReceived;
-
-                        String sessionId = session.sessionId;
-
-                        String deviceId = session.deviceId;
-
-                        String userIdZen = session.userId;
-
-                        ZenonDataModelStatic spModel = staticModel;
-
                         ZenonInterop.LogMessage(LogLevel.Success,
                             "Set comment '"
                             + comment
                             + "'for alarm ("
                             + alarm.Variable.Name
                             + ", "
-                            + alarmId
+                            + alarm.Id
                             + ", "
-                            + alarmTime
+                            + alarm.TimeReceived
                             + "). Project='"
-                            + spModel.ProjectName
+                            + staticModel.ProjectName
                             + "', User='"
-                            + userIdZen
+                            + session.userId
                             + "', DeviceId='"
-                            + deviceId
+                            + session.deviceId
                             + "' ("
-                            + sessionId
+                            + session.sessionId
                             + ")");
 
                     }

@@ -97,14 +97,9 @@ namespace Everywhere.Service.Data
             /// </summary>
             unsafe internal virtual IEquipmentGroupList AddModel(CSystemModel* pcModel)
             {
-                ZenonEquipmentModel model = null;
-                String id;
-
-                model = null;
-
                 // The node pointer is reinterpreted as a group list to read its id and name.
-                id = new string(CSystemModelGroupList.MKS((CSystemModelGroupList*)pcModel).Data);
-                model = new ZenonEquipmentModel(id, new string(CSystemModelGroupList.GetName((CSystemModelGroupList*)pcModel).Data)); 
+                String id = new string(CSystemModelGroupList.MKS((CSystemModelGroupList*)pcModel).Data);
+                ZenonEquipmentModel model = new ZenonEquipmentModel(id, new string(CSystemModelGroupList.GetName((CSystemModelGroupList*)pcModel).Data)); 
                 // Dictionary.Add throws if two models share the same id.
                 EquipmentModels.Add(id, model);
 
@@ -122,14 +117,8 @@ namespace Everywhere.Service.Data
             unsafe internal virtual IEquipmentGroupList AddGroup(IEquipmentGroupList model, 
                 IEquipmentGroupList parentGroup, CSystemModelGroup* pcGroup)
             {
-                ZenonEquipmentGroup group = null;
-                String id;
-
-
-                group = null;
-
-                id = new string(CSystemModelGroupList.MKS((CSystemModelGroupList*)pcGroup).Data);
-                group = new ZenonEquipmentGroup(id, new string(
+                String id = new string(CSystemModelGroupList.MKS((CSystemModelGroupList*)pcGroup).Data);
+                ZenonEquipmentGroup group = new ZenonEquipmentGroup(id, new string(
                        CSystemModelGroupList.GetName((CSystemModelGroupList*)pcGroup).Data), (ZenonEquipmentModel)model, (ZenonEquipmentGroup)parentGroup);
                 // Dictionary.Add throws if two groups share the same id.
                 EquipmentGroups.Add(id, group);
@@ -298,9 +287,7 @@ namespace Everywhere.Service.Data
         /// </summary>
         unsafe internal IQueryable<ZenonAlarm> GetAlarms(int cookie)
         {
-            AlarmContainer alarms = null;
-
-            alarms = new AlarmContainer(this);
+            AlarmContainer alarms = new AlarmContainer(this);
             ZenonInterop.AlarmsGet(m_pNativeProject, cookie, alarms);
 
             return alarms.AsQueryable<ZenonAlarm>();
@@ -308,9 +295,7 @@ namespace Everywhere.Service.Data
 
         unsafe internal IQueryable<ZenonEvent> GetEvents(int cookie)
         {
-            EventContainer events = null;
-
-            events = new EventContainer(this);
+            EventContainer events = new EventContainer(this);
             ZenonInterop.EventsGet(m_pNativeProject, cookie, events);
 
             return events.AsQueryable<ZenonEvent>();

@@ -142,15 +142,12 @@ namespace Everywhere.Service.Data
         /// </summary>
         public ZenonOnlineVariable(ZenonOnlineVariable variable)
         {
-            ZenonVariable variableClone = variable.variable;
-            int cookieClone = variable.cookie;
-
-            this.variable = variableClone;
+            this.variable = variable.variable;
 
             this.value = variable.Value;
             this.timestamp = variable.Timestamp;
             this.status = variable.Status;
-            this.cookie = cookieClone;
+            this.cookie = variable.cookie;
         }
 
         public ZenonOnlineVariable(ZenonVariable variable)

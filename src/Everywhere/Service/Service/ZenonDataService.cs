@@ -193,22 +193,13 @@ namespace Everywhere.Service.Service
         /// </summary>
         protected override ZenonDataModel CreateDataSource()
         {
-            ZenonDataModel model = null;
-            ZenonDataModelSessionSpecific sessionSpecificModel = null;
-            ServiceHostBase instanceHost = null;
-            string user = null;
+            string user = ServiceSecurityContext.Current.PrimaryIdentity.Name;
             
-			instanceHost = null;
-			sessionSpecificModel = null;
-			model = null;
+			ServiceHostBase instanceHost = OperationContext.Current.InstanceContext.Host;
 
-            user = ServiceSecurityContext.Current.PrimaryIdentity.Name;
-            
-			instanceHost = OperationContext.Current.InstanceContext.Host;
+			ZenonDataModelSessionSpecific sessionSpecificModel = ZenonServiceContainer.GetInstance().GetDataModel(instanceHost, user);
 
-			sessionSpecificModel = ZenonServiceContainer.GetInstance().GetDataModel(instanceHost, user);
-
-            model = new ZenonDataModel(sessionSpecificModel);
+            ZenonDataModel model = new ZenonDataModel(sessionSpecificModel);
 
             // Stores the model in the operation context so that query providers can reach
             // per-request state such as the leftover filter expressions.

@@ -50,9 +50,7 @@ namespace Everywhere.Service.Data.Provider
                                         List<ZenonOnlineVariable> list,
                                         ZenonOnlineVariable obj)
         {
-            ZenonOnlineVariable copy = null;
-
-            copy = new ZenonOnlineVariable(obj);
+            ZenonOnlineVariable copy = new ZenonOnlineVariable(obj);
             copy.cookie = model.UpdateCookie;
 
             list.Add(copy);
@@ -60,9 +58,7 @@ namespace Everywhere.Service.Data.Provider
 
         protected override IQueryable GetData(List<BinaryExpression> expressions)
         {
-            List<ZenonOnlineVariable> list = null;
-
-            list = new List<ZenonOnlineVariable>();
+            List<ZenonOnlineVariable> list = new List<ZenonOnlineVariable>();
 
             keyExpressionFound = false;
 
