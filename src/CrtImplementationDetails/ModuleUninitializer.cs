@@ -29,8 +29,8 @@ namespace CrtImplementationDetails
                 Monitor.Enter(ModuleUninitializer.@lock, ref flag);
                 // Prepares the handler now so it can run at shutdown without JIT work at that
                 // point.
-                RuntimeHelpers.PrepareDelegate((Delegate) handler);
-                this.Push((object) handler);
+                RuntimeHelpers.PrepareDelegate(handler);
+                this.Push(handler);
             }
             finally
             {

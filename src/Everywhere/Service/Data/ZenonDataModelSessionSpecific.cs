@@ -99,7 +99,7 @@ namespace Everywhere.Service.Data
 
                 ZenonInterop.ProjectRemoveVerbindung(staticModel.NativeProjectPtr, verbindungName);
 
-                m_pNativeVerbindung = (CVerbindung*)0;
+                m_pNativeVerbindung = null;
             }
 
             // The IsAllocated check keeps a second Dispose from freeing the handle twice.
@@ -239,7 +239,7 @@ namespace Everywhere.Service.Data
             {
                 staticModel = model;
                 // The old connection went with the old native project.
-                m_pNativeVerbindung = (CVerbindung*)0;
+                m_pNativeVerbindung = null;
                 subscribed = new OnlineVariableDictionary(onlineVariables);
                 onlineVariables.Clear();
             }
