@@ -78,7 +78,7 @@ namespace Everywhere.Service.Data
 
         #region Dispose pattern
         [System.Runtime.ExceptionServices.HandleProcessCorruptedStateExceptions]
-        unsafe protected virtual void Dispose([MarshalAs(UnmanagedType.U1)] bool tryManaged)
+        unsafe protected virtual void Dispose(bool tryManaged)
         {
             if (tryManaged)
             {
@@ -348,7 +348,7 @@ namespace Everywhere.Service.Data
             }
         }
 
-        unsafe internal void AcknowledgeAlarm(ZenonAlarm alarm, [MarshalAs(UnmanagedType.U1)] bool acknowledge, String comment)
+        unsafe internal void AcknowledgeAlarm(ZenonAlarm alarm, bool acknowledge, String comment)
         {
             session.Validate();
 
@@ -488,7 +488,6 @@ namespace Everywhere.Service.Data
     /// <summary>
     /// Keys are the variable ids from ZenonVariable.Id.
     /// </summary>
-    [System.Reflection.DefaultMember("Item")]
     class OnlineVariableDictionary : Dictionary<int, ZenonOnlineVariable>
     {
         public OnlineVariableDictionary()

@@ -1,5 +1,4 @@
 using System;
-using System.Runtime.InteropServices;
 using System.Data.Services.Common;
 using System.Data.Services;
 using System.Data.Services.Client;
@@ -303,7 +302,7 @@ namespace Everywhere.Service.Data
 
         #region Dispose pattern
         [System.Runtime.ExceptionServices.HandleProcessCorruptedStateExceptions]
-        protected virtual void Dispose([MarshalAs(UnmanagedType.U1)] bool tryManaged)
+        protected virtual void Dispose(bool tryManaged)
         {
             if (tryManaged)
             {

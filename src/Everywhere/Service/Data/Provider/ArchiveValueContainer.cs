@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using System.Reflection;
 using Everywhere.Service.Interop;
 
 namespace Everywhere.Service.Data.Provider
@@ -8,7 +7,6 @@ namespace Everywhere.Service.Data.Provider
     /// Collects archive values from native enumeration and tags each one with the archive it came
     /// from.
     /// </summary>
-    [DefaultMember("Item")]
     internal class ArchiveValueContainer : List<ZenonArchiveValue>, IArchiveValueContainer
     {
         string archiveIdentification;

@@ -5,7 +5,6 @@ namespace Everywhere.Service.Data.Provider
 	using System.Data.Services.Common;
 	using System.Linq;
 	using System.Linq.Expressions;
-	using System.Runtime.InteropServices;
 	using CDDataService;
 	using CDDataService.Data;
 	using Everywhere.Service.Service;
@@ -25,7 +24,6 @@ namespace Everywhere.Service.Data.Provider
 		/// Used as a RemoveAll predicate, so it drops every key equality it recognizes; with
 		/// several, keyValue holds whichever was matched last.
 		/// </summary>
-		[return: MarshalAs (UnmanagedType.U1)]
 		private bool CheckExpression (BinaryExpression expression)
 		{
 		    if(expression.NodeType == ExpressionType.Equal)
@@ -98,7 +96,6 @@ namespace Everywhere.Service.Data.Provider
 		string keyValue;
 		bool keyExpressionFound;
 
-		[return: MarshalAs (UnmanagedType.U1)]
 		private bool CheckExpression (BinaryExpression expression)
 		{
 		    if(expression.NodeType == ExpressionType.Equal)
@@ -162,7 +159,6 @@ namespace Everywhere.Service.Data.Provider
 		string keyValue;
 		bool keyExpressionFound;
 
-		[return: MarshalAs (UnmanagedType.U1)]
 		private bool CheckExpression (BinaryExpression expression)
 		{
 		    if(expression.NodeType == ExpressionType.Equal)
@@ -227,7 +223,6 @@ namespace Everywhere.Service.Data.Provider
 		int keyValue;
 		bool keyExpressionFound;
 
-		[return: MarshalAs (UnmanagedType.U1)]
 		private bool CheckExpression (BinaryExpression expression)
 		{
 		    if(expression.NodeType == ExpressionType.Equal)
@@ -291,7 +286,6 @@ namespace Everywhere.Service.Data.Provider
 		int keyValue;
 		bool keyExpressionFound;
 
-		[return: MarshalAs (UnmanagedType.U1)]
 		private bool CheckExpression (BinaryExpression expression)
 		{
 		    if(expression.NodeType == ExpressionType.Equal)
@@ -355,7 +349,6 @@ namespace Everywhere.Service.Data.Provider
 		int keyValue;
 		bool keyExpressionFound;
 
-		[return: MarshalAs (UnmanagedType.U1)]
 		private bool CheckExpression (BinaryExpression expression)
 		{
 		    if(expression.NodeType == ExpressionType.Equal)
