@@ -87,9 +87,9 @@ namespace Everywhere.Service.Data.Provider
                 // Copying under the lock gives one consistent snapshot of all values.
                 lock (model)
                 {
-                    foreach (var copy in model.OnlineVariableMap.Values)
+                    foreach (var onlineVariable in model.OnlineVariableMap.Values)
                     {
-                        AddCopyToList(model, list, copy);
+                        AddCopyToList(model, list, onlineVariable);
                     }
                 }
             }
