@@ -45,10 +45,10 @@ namespace CDDataService
 
                 var builder = new UriBuilder(to) { Query = string.Join("&", kept) };
                 request.Headers.To = builder.Uri;
-                object value2;
-                if (request.Properties.TryGetValue("UriTemplateMatchResults", out value2) && value2 is UriTemplateMatch)
+                object matchResults;
+                if (request.Properties.TryGetValue("UriTemplateMatchResults", out matchResults) && matchResults is UriTemplateMatch)
                 {
-                    var match = (UriTemplateMatch)value2;
+                    var match = (UriTemplateMatch)matchResults;
                     match.RequestUri = builder.Uri;
                 }
                 return string.IsNullOrEmpty(callback) ? null : callback;

@@ -173,20 +173,20 @@ namespace System.Data.Services
                 PropertyInfo nav = type.Navigations.FirstOrDefault(p => p.Name == name);
                 if (nav == null)
                     throw NotFound(segments[i]);
-                var p0 = Expression.Parameter(type.Type, "e");
+                var parameter = Expression.Parameter(type.Type, "e");
                 Type element = EntityType.CollectionElement(nav.PropertyType);
                 string parentPath = collectionPath + KeyOf(segments[i - 1]);
                 if (element != null)
                 {
                     Type target = typeof(IEnumerable<>).MakeGenericType(element);
-                    var lambda = Expression.Lambda(typeof(Func<,>).MakeGenericType(type.Type, target), Expression.Property(p0, nav), p0);
+                    var lambda = Expression.Lambda(typeof(Func<,>).MakeGenericType(type.Type, target), Expression.Property(parameter, nav), parameter);
                     q = q.Provider.CreateQuery(Expression.Call(typeof(Queryable), "SelectMany", new[] { type.Type, element }, q.Expression, Expression.Quote(lambda)));
                     single = false;
                     type = EntityType.Get(element);
                 }
                 else
                 {
-                    var lambda = Expression.Lambda(Expression.Property(p0, nav), p0);
+                    var lambda = Expression.Lambda(Expression.Property(parameter, nav), parameter);
                     q = q.Provider.CreateQuery(Expression.Call(typeof(Queryable), "Select", new[] { type.Type, nav.PropertyType }, q.Expression, Expression.Quote(lambda)));
                     type = EntityType.Get(nav.PropertyType);
                     if (key != null)
