@@ -94,13 +94,10 @@ namespace Everywhere.Service.Service
         /// </summary>
         private char[] _Decrypt(string inputString)
         {
-            byte[] cipherText = null;
-            byte[] clearText = null;
-            char[] chars = null;
-            cipherText = Convert.FromBase64String(inputString);
+            byte[] cipherText = Convert.FromBase64String(inputString);
             // The true argument selects OAEP padding, so the client must encrypt with OAEP too.
-            clearText = rsaCryptoProvider.Decrypt(cipherText, true);
-            chars = Encoding.UTF8.GetChars(clearText);
+            byte[] clearText = rsaCryptoProvider.Decrypt(cipherText, true);
+            char[] chars = Encoding.UTF8.GetChars(clearText);
             // The decrypted bytes are wiped once converted; returning a char array rather than a
             // string lets the caller clear it as well.
             Array.Clear(clearText, 0, clearText.Length);

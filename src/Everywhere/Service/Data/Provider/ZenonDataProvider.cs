@@ -40,19 +40,17 @@ namespace Everywhere.Service.Data.Provider
 
 		public EquipmentModelQueryProvider(ZenonDataModelSessionSpecific model)
 		{
-			DataServiceKeyAttribute dataServiceKeyAttribute = null;
 			this.model = model;
 
 			// Throws if the type has no DataServiceKey attribute; only the first key name is used,
 			// so composite keys are not supported.
-			dataServiceKeyAttribute = (DataServiceKeyAttribute)typeof(ZenonEquipmentModel).GetCustomAttributes(typeof(DataServiceKeyAttribute), true)[0];
+			DataServiceKeyAttribute dataServiceKeyAttribute = (DataServiceKeyAttribute)typeof(ZenonEquipmentModel).GetCustomAttributes(typeof(DataServiceKeyAttribute), true)[0];
 
 			this.keyName = dataServiceKeyAttribute.KeyNames[0];
 		}
 
 		protected override IQueryable GetData(List<BinaryExpression> expressions)
 		{
-			List<ZenonEquipmentModel> items = null;
 			ZenonEquipmentModel item = null;
 
 			// The provider keeps state between calls, so the flag is reset for each query.
@@ -64,7 +62,7 @@ namespace Everywhere.Service.Data.Provider
 			// applied to the returned items.
 			OperationContextExtension<ZenonOperationContext>.Current.QueryBinaryExpressions = expressions;
 
-			items = new List<ZenonEquipmentModel>();
+			List<ZenonEquipmentModel> items = new List<ZenonEquipmentModel>();
 
 			// A key lookup yields at most one item, and none when the key is unknown.
 			if(this.keyExpressionFound)
@@ -112,17 +110,15 @@ namespace Everywhere.Service.Data.Provider
 
 		public EquipmentGroupQueryProvider(ZenonDataModelSessionSpecific model)
 		{
-			DataServiceKeyAttribute dataServiceKeyAttribute = null;
 			this.model = model;
 
-			dataServiceKeyAttribute = (DataServiceKeyAttribute)typeof(ZenonEquipmentGroup).GetCustomAttributes(typeof(DataServiceKeyAttribute), true)[0];
+			DataServiceKeyAttribute dataServiceKeyAttribute = (DataServiceKeyAttribute)typeof(ZenonEquipmentGroup).GetCustomAttributes(typeof(DataServiceKeyAttribute), true)[0];
 
 			this.keyName = dataServiceKeyAttribute.KeyNames[0];
 		}
 
 		protected override IQueryable GetData(List<BinaryExpression> expressions)
 		{
-			List<ZenonEquipmentGroup> items = null;
 			ZenonEquipmentGroup item = null;
 
 			this.keyExpressionFound = false;
@@ -131,7 +127,7 @@ namespace Everywhere.Service.Data.Provider
 
 			OperationContextExtension<ZenonOperationContext>.Current.QueryBinaryExpressions = expressions;
 
-			items = new List<ZenonEquipmentGroup>();
+			List<ZenonEquipmentGroup> items = new List<ZenonEquipmentGroup>();
 
 			if(this.keyExpressionFound)
 			{
@@ -175,17 +171,15 @@ namespace Everywhere.Service.Data.Provider
 
 		public ArchiveQueryProvider(ZenonDataModelSessionSpecific model)
 		{
-			DataServiceKeyAttribute dataServiceKeyAttribute = null;
 			this.model = model;
 
-			dataServiceKeyAttribute = (DataServiceKeyAttribute)typeof(ZenonArchive).GetCustomAttributes(typeof(DataServiceKeyAttribute), true)[0];
+			DataServiceKeyAttribute dataServiceKeyAttribute = (DataServiceKeyAttribute)typeof(ZenonArchive).GetCustomAttributes(typeof(DataServiceKeyAttribute), true)[0];
 
 			this.keyName = dataServiceKeyAttribute.KeyNames[0];
 		}
 
 		protected override IQueryable GetData(List<BinaryExpression> expressions)
 		{
-			List<ZenonArchive> items = null;
 			ZenonArchive item = null;
 
 			this.keyExpressionFound = false;
@@ -194,7 +188,7 @@ namespace Everywhere.Service.Data.Provider
 
 			OperationContextExtension<ZenonOperationContext>.Current.QueryBinaryExpressions = expressions;
 
-			items = new List<ZenonArchive>();
+			List<ZenonArchive> items = new List<ZenonArchive>();
 
 			if(this.keyExpressionFound)
 			{
@@ -239,17 +233,15 @@ namespace Everywhere.Service.Data.Provider
 
 		public VariableQueryProvider(ZenonDataModelSessionSpecific model)
 		{
-			DataServiceKeyAttribute dataServiceKeyAttribute = null;
 			this.model = model;
 
-			dataServiceKeyAttribute = (DataServiceKeyAttribute)typeof(ZenonVariable).GetCustomAttributes(typeof(DataServiceKeyAttribute), true)[0];
+			DataServiceKeyAttribute dataServiceKeyAttribute = (DataServiceKeyAttribute)typeof(ZenonVariable).GetCustomAttributes(typeof(DataServiceKeyAttribute), true)[0];
 
 			this.keyName = dataServiceKeyAttribute.KeyNames[0];
 		}
 
 		protected override IQueryable GetData(List<BinaryExpression> expressions)
 		{
-			List<ZenonVariable> items = null;
 			ZenonVariable item = null;
 
 			this.keyExpressionFound = false;
@@ -258,7 +250,7 @@ namespace Everywhere.Service.Data.Provider
 
 			OperationContextExtension<ZenonOperationContext>.Current.QueryBinaryExpressions = expressions;
 
-			items = new List<ZenonVariable>();
+			List<ZenonVariable> items = new List<ZenonVariable>();
 
 			if(this.keyExpressionFound)
 			{
@@ -302,17 +294,15 @@ namespace Everywhere.Service.Data.Provider
 
 		public AlarmGroupQueryProvider(ZenonDataModelSessionSpecific model)
 		{
-			DataServiceKeyAttribute dataServiceKeyAttribute = null;
 			this.model = model;
 
-			dataServiceKeyAttribute = (DataServiceKeyAttribute)typeof(ZenonAlarmGroup).GetCustomAttributes(typeof(DataServiceKeyAttribute), true)[0];
+			DataServiceKeyAttribute dataServiceKeyAttribute = (DataServiceKeyAttribute)typeof(ZenonAlarmGroup).GetCustomAttributes(typeof(DataServiceKeyAttribute), true)[0];
 
 			this.keyName = dataServiceKeyAttribute.KeyNames[0];
 		}
 
 		protected override IQueryable GetData(List<BinaryExpression> expressions)
 		{
-			List<ZenonAlarmGroup> items = null;
 			ZenonAlarmGroup item = null;
 
 			this.keyExpressionFound = false;
@@ -321,7 +311,7 @@ namespace Everywhere.Service.Data.Provider
 
 			OperationContextExtension<ZenonOperationContext>.Current.QueryBinaryExpressions = expressions;
 
-			items = new List<ZenonAlarmGroup>();
+			List<ZenonAlarmGroup> items = new List<ZenonAlarmGroup>();
 
 			if(this.keyExpressionFound)
 			{
@@ -365,17 +355,15 @@ namespace Everywhere.Service.Data.Provider
 
 		public AlarmClassQueryProvider(ZenonDataModelSessionSpecific model)
 		{
-			DataServiceKeyAttribute dataServiceKeyAttribute = null;
 			this.model = model;
 
-			dataServiceKeyAttribute = (DataServiceKeyAttribute)typeof(ZenonAlarmClass).GetCustomAttributes(typeof(DataServiceKeyAttribute), true)[0];
+			DataServiceKeyAttribute dataServiceKeyAttribute = (DataServiceKeyAttribute)typeof(ZenonAlarmClass).GetCustomAttributes(typeof(DataServiceKeyAttribute), true)[0];
 
 			this.keyName = dataServiceKeyAttribute.KeyNames[0];
 		}
 
 		protected override IQueryable GetData(List<BinaryExpression> expressions)
 		{
-			List<ZenonAlarmClass> items = null;
 			ZenonAlarmClass item = null;
 
 			this.keyExpressionFound = false;
@@ -384,7 +372,7 @@ namespace Everywhere.Service.Data.Provider
 
 			OperationContextExtension<ZenonOperationContext>.Current.QueryBinaryExpressions = expressions;
 
-			items = new List<ZenonAlarmClass>();
+			List<ZenonAlarmClass> items = new List<ZenonAlarmClass>();
 
 			if(this.keyExpressionFound)
 			{
