@@ -165,10 +165,9 @@ namespace Everywhere.Service
 
             foreach (var session in deleteList)
             {
-                var key = session.sessionId;
                 // A session is taken out of the table before it is disposed, so a lookup cannot
                 // return a disposed session.
-                sessions.Remove(key);
+                sessions.Remove(session.sessionId);
                 session.Dispose();
             }
         }
